@@ -1,0 +1,46 @@
+namespace MiWinMa.Repair;
+
+/// <summary>
+/// 表示 Windows 组件存储可继续使用、需要修复或状态未知的综合状态。
+/// </summary>
+public enum WindowsComponentHealthState
+{
+	/// <summary>检查结果显示组件存储可以继续使用。</summary>
+	Healthy,
+
+	/// <summary>检查结果显示组件存储可修复或需要修复。</summary>
+	RepairRequired,
+
+	/// <summary>检查失败或输出无法可靠判断。</summary>
+	Unknown
+}
+
+/// <summary>
+/// 表示 Windows 组件存储健康检查汇总结果。
+/// </summary>
+/// <param name="State">综合状态。</param>
+/// <param name="StateText">状态说明。</param>
+/// <param name="Summary">汇总说明。</param>
+/// <param name="CheckHealthOutput">CheckHealth 输出。</param>
+/// <param name="AnalyzeComponentStoreOutput">AnalyzeComponentStore 输出。</param>
+/// <param name="CheckHealthExitCode">CheckHealth 退出码。</param>
+/// <param name="AnalyzeExitCode">AnalyzeComponentStore 退出码。</param>
+public sealed record WindowsHealthReport(
+	WindowsComponentHealthState State,
+	string StateText,
+	string Summary,
+	string CheckHealthOutput,
+	string AnalyzeComponentStoreOutput,
+	int CheckHealthExitCode,
+	int AnalyzeExitCode)
+{
+	/// <summary>
+	/// 获取检查命令是否已正常完成。
+	/// </summary>
+	public bool CommandsSucceeded
+	{
+		// Only the two exit codes count, and both must be zero; State is not consulted, so this
+		// can be true while State is RepairRequired or Unknown.
+		get { return CheckHealthExitCode == 0 && AnalyzeExitCode == 0; }
+	}
+}
