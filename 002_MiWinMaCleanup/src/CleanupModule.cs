@@ -1,6 +1,6 @@
-using MiWinMa.Core.Browsers;
 using MiWinMa.Core.Logging;
 using MiWinMa.Core.Modules;
+using MiWinMa.Core.Results;
 using MiWinMa.Core.Security;
 using Microsoft.Win32;
 using System.Buffers.Binary;
@@ -53,4 +53,33 @@ public sealed record RegistryCleanupAnalysisResult(
     public int GreenCount => Items.Count(x => x.Risk == RiskLevel.Green);
 
     public int OrangeCount => Items.Count(x => x.Risk == RiskLevel.Orange);
+}
+
+/// <summary>
+/// Where an orphaned registry entry lives; decides how it is checked again and deleted.
+/// </summary>
+public enum RegistryCleanupKind
+{
+    StartupValue,
+    AppPathKey,
+    UninstallKey,
+    CompatibilityLayerValue,
+    CompatibilityAssistantValue,
+    MuiCacheValue,
+    StartupApprovedValue,
+    RegisteredApplicationValue,
+    ApplicationRegistrationKey
+}
+
+public sealed record RegistryCleanupExecutionResult(
+    OperationResult Result,
+    int RemovedCount,
+    int SkippedCount,
+    int FailedCount,
+    string? BackupPath);
+
+public interface IRegistryCleanupService
+{
+    Task<RegistryCleanupAnalysisResult> AnalyzeAsync(CancellationToken cancellationToken = default);
+    Task<RegistryCleanupExecutionResult> CleanAsync(IReadOnlyCollection<string> itemIds, CancellationToken cancellationToken = default);
 }

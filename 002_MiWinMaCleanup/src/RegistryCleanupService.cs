@@ -244,7 +244,7 @@ public sealed class RegistryCleanupService : IRegistryCleanupService
                     "Verwaister Autostart",
                     $"{hiveText} ({ViewText(view)}) · {RunPath} · {valueName}",
                     "Der Autostart verweist auf eine nicht mehr vorhandene lokale Datei: " + path,
-                    RiskLevel.Safe,
+                    RiskLevel.Green,
                     hive == RegistryHive.LocalMachine,
                     true,
                     RegistryCleanupKind.StartupValue,
@@ -303,7 +303,7 @@ public sealed class RegistryCleanupService : IRegistryCleanupService
                     "Verwaister App-Pfad",
                     $"{hiveText} ({ViewText(view)}) · {keyPath}",
                     "Windows sucht über diesen App-Pfad eine lokale Programmdatei, die nicht mehr existiert: " + missingPath,
-                    RiskLevel.Safe,
+                    RiskLevel.Green,
                     hive == RegistryHive.LocalMachine,
                     true,
                     RegistryCleanupKind.AppPathKey,
@@ -379,7 +379,7 @@ public sealed class RegistryCleanupService : IRegistryCleanupService
                     "Deinstallationsrest",
                     $"{hiveText} ({ViewText(view)}) · {keyPath}",
                     reason,
-                    RiskLevel.Elevated,
+                    RiskLevel.Orange,
                     hive == RegistryHive.LocalMachine,
                     false,
                     RegistryCleanupKind.UninstallKey,
@@ -455,7 +455,7 @@ public sealed class RegistryCleanupService : IRegistryCleanupService
                     category,
                     $"{hiveText} ({ViewText(view)}) · {keyPath} · {valueName}",
                     "Der Autostart verweist auf eine nicht mehr vorhandene lokale Datei: " + path,
-                    RiskLevel.Safe,
+                    RiskLevel.Green,
                     hive == RegistryHive.LocalMachine,
                     true,
                     RegistryCleanupKind.StartupValue,
@@ -522,7 +522,7 @@ public sealed class RegistryCleanupService : IRegistryCleanupService
                 var item = CreateItem(Path.GetFileName(missingPath), category,
                     $"{hiveText} ({ViewText(view)}) · {keyPath} · {valueName}",
                     reason + " Datei: " + missingPath,
-                    RiskLevel.Safe, hive == RegistryHive.LocalMachine, true,
+                    RiskLevel.Green, hive == RegistryHive.LocalMachine, true,
                     kind, hiveText, view, keyPath, valueName, fingerprint);
                 result[item.Id] = item;
             }
@@ -558,7 +558,7 @@ public sealed class RegistryCleanupService : IRegistryCleanupService
                 var item = CreateItem(Path.GetFileName(missingPath), "Verwaister Anwendungsname-Cache",
                     $"{hiveText} ({ViewText(view)}) · {keyPath} · {valueName}",
                     "Windows hält noch einen Namen-/Hersteller-Cache für eine nicht mehr vorhandene Programmdatei: " + missingPath,
-                    RiskLevel.Safe, false, true,
+                    RiskLevel.Green, false, true,
                     RegistryCleanupKind.MuiCacheValue, hiveText, view, keyPath, valueName, GetValueFingerprint(key, valueName));
                 result[item.Id] = item;
             }
@@ -602,7 +602,7 @@ public sealed class RegistryCleanupService : IRegistryCleanupService
                     var item = CreateItem(valueName, "Verwaiste Autostart-Freigabe",
                         $"{hiveText} ({ViewText(view)}) · {keyPath} · {valueName}",
                         "Windows speichert für diesen Namen noch eine Autostart-Freigabe, aber der zugehörige Run-/RunOnce-Eintrag existiert nicht mehr.",
-                        RiskLevel.Safe, hive == RegistryHive.LocalMachine, true,
+                        RiskLevel.Green, hive == RegistryHive.LocalMachine, true,
                         RegistryCleanupKind.StartupApprovedValue, hiveText, view, keyPath, valueName, GetValueFingerprint(key, valueName));
                     result[item.Id] = item;
                 }
@@ -646,7 +646,7 @@ public sealed class RegistryCleanupService : IRegistryCleanupService
                 var item = CreateItem(valueName, "Verwaiste Standard-App-Registrierung",
                     $"{hiveText} ({ViewText(view)}) · {@"SOFTWARE\RegisteredApplications"} · {valueName}",
                     "Die Registrierung verweist auf einen nicht mehr vorhandenen Capabilities-Schlüssel: " + target,
-                    RiskLevel.Safe, hive == RegistryHive.LocalMachine, true,
+                    RiskLevel.Green, hive == RegistryHive.LocalMachine, true,
                     RegistryCleanupKind.RegisteredApplicationValue, hiveText, view, @"SOFTWARE\RegisteredApplications", valueName, target);
                 result[item.Id] = item;
             }
@@ -688,7 +688,7 @@ public sealed class RegistryCleanupService : IRegistryCleanupService
                 var item = CreateItem(executableName, "Verwaiste Anwendungsregistrierung",
                     $"{hiveText} ({ViewText(view)}) · {keyPath}",
                     "Die Windows-Anwendungsregistrierung verweist auf eine nicht mehr vorhandene Programmdatei: " + missingPath + ". Der Eintrag bleibt deshalb zur manuellen Prüfung orange.",
-                    RiskLevel.Elevated, hive == RegistryHive.LocalMachine, false,
+                    RiskLevel.Orange, hive == RegistryHive.LocalMachine, false,
                     RegistryCleanupKind.ApplicationRegistrationKey, hiveText, view, keyPath, null, commandValue);
                 result[item.Id] = item;
             }

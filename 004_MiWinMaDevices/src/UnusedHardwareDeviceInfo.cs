@@ -66,3 +66,13 @@ public sealed record UnusedHardwareDeviceInfo(
         }
     }
 }
+
+/// <summary>
+/// Whether an unused device may be removed: Safe (green), Review (orange) or Protected (red).
+/// </summary>
+public enum UnusedHardwareSafety
+{
+    Safe,
+    Review,
+    Protected
+}

@@ -19,7 +19,7 @@ public sealed record UsbDeviceInfo(
     /// a disconnected faulty device reads "Fehler".
     /// </summary>
     public string StatusText => ProblemCode == 22 ? "Deaktiviert" : HasProblem ? "Fehler" : !IsPresent ? "Getrennt / gespeichert" : !IsStarted ? "Vorhanden" : "Aktiv";
-    public string KindText => Kind switch { UsbDeviceKind.Controller => "Controller", UsbDeviceKind.Hub => "Hub", UsbDeviceKind.Storage => "Speicher", UsbDeviceKind.Hid => "Eingabegerät", UsbDeviceKind.Network => "Netzwerk", UsbDeviceKind.Audio => "Audio", UsbDeviceKind.Bluetooth => "Bluetooth", _ => "Gerät" };
+    public string KindText => Kind switch { UsbDeviceKind.HostController => "Controller", UsbDeviceKind.Hub => "Hub", UsbDeviceKind.MassStorage => "Speicher", UsbDeviceKind.Hid => "Eingabegerät", UsbDeviceKind.Network => "Netzwerk", UsbDeviceKind.Audio => "Audio", UsbDeviceKind.Bluetooth => "Bluetooth", _ => "Gerät" };
     /// <summary>
     /// Every value other than Safe and Review, including any added later, falls to the protected
     /// red label.
@@ -75,4 +75,30 @@ public sealed record UsbDeviceInfo(
     /// </summary>
     public string DriverText => string.Join(" · ", new[] { DriverProvider, DriverVersion, DriverDate, InfPath }
         .Where(value => !string.IsNullOrWhiteSpace(value))) is {} text && text.Length > 0 ? text : "-";
+}
+
+/// <summary>
+/// What a USB/PnP function is; Other is the default for anything not recognised.
+/// </summary>
+public enum UsbDeviceKind
+{
+    Other,
+    HostController,
+    Hub,
+    MassStorage,
+    Hid,
+    Network,
+    Audio,
+    Bluetooth
+}
+
+/// <summary>
+/// Whether a stored function may be removed as a leftover: Safe (green), Review (orange) or
+/// Protected (red).
+/// </summary>
+public enum UsbCleanupSafety
+{
+    Safe,
+    Review,
+    Protected
 }

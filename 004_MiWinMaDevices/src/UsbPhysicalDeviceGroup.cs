@@ -45,7 +45,7 @@ public sealed record UsbPhysicalDeviceGroup(
     /// </summary>
     public bool CanSafeCleanup => !IsPresent && CleanupSafety == UsbCleanupSafety.Safe;
 
-    public bool HasActiveStorage => Members.Any(static x => x.IsPresent && x.Kind == UsbDeviceKind.Storage);
+    public bool HasActiveStorage => Members.Any(static x => x.IsPresent && x.Kind == UsbDeviceKind.MassStorage);
 
     public bool HasActiveHid => Members.Any(static x => x.IsPresent && x.Kind == UsbDeviceKind.Hid);
 
@@ -59,7 +59,7 @@ public sealed record UsbPhysicalDeviceGroup(
     /// only changes the reason text.
     /// </summary>
     public bool CanDeepReinstall =>
-        !Members.Any(static x => x.Kind is UsbDeviceKind.Controller or UsbDeviceKind.Hub) &&
+        !Members.Any(static x => x.Kind is UsbDeviceKind.HostController or UsbDeviceKind.Hub) &&
         !HasActiveStorage &&
         !HasSensitiveConfiguration;
 
@@ -70,7 +70,7 @@ public sealed record UsbPhysicalDeviceGroup(
             // The checks run in the same priority as CanDeepReinstall's blockers. Controller comes
             // before hub, and filter drivers come before the general sensitive check, so the most
             // specific reason is shown. Keep this order in step with CanDeepReinstall.
-            if (Members.Any(static x => x.Kind == UsbDeviceKind.Controller))
+            if (Members.Any(static x => x.Kind == UsbDeviceKind.HostController))
             {
                 return "USB-Hostcontroller werden nicht als normales Gerät neu eingerichtet.";
             }

@@ -10,3 +10,10 @@ public sealed record OptimizationProfileInfo(
     string Description,
     bool Available,
     string AvailabilityText);
+
+public enum OptimizationProfileKind
+{
+    Standard,
+    Performance,
+    OfflineWork
+}

@@ -23,3 +23,13 @@ public sealed record StartupOptimizationItem(
     string? FilePath = null,
     string? TaskPath = null,
     string? TaskName = null);
+
+/// <summary>
+/// Where a startup entry comes from; each source fills its own optional fields of the item.
+/// </summary>
+public enum StartupSourceKind
+{
+    Registry,
+    StartupFolder,
+    ScheduledTask
+}

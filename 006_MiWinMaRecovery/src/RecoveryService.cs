@@ -323,7 +323,7 @@ public sealed class RecoveryService : IRecoveryService
                 Module = "Recovery",
                 Action = "RestoreDrivers",
                 Description = $"Gesicherte Drittanbieter-Treiber aus '{backupFolder}' wieder in den Driver Store übernehmen und auf passende Geräte anwenden.",
-                Risk = RiskLevel.Medium,
+                Risk = RiskLevel.Orange,
                 RollbackData = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                 {
                     ["SourceBackup"] = backupFolder,
@@ -476,11 +476,11 @@ public sealed class RecoveryService : IRecoveryService
                     lastStep?.Action ?? "-",
                     lastStep?.Risk.ToString() ?? "-",
                     transaction.LastMessage ?? string.Empty,
-                    transaction.Status == MiWinMa.Core.Transactions.TransactionStatus.BootCheckPassed && transaction.TechnicalBootCheckPassed,
+                    transaction.Status == MiWinMa.Core.Transactions.TransactionStatus.AwaitingUserConfirmation && transaction.TechnicalBootCheckPassed,
                     transaction.Status is MiWinMa.Core.Transactions.TransactionStatus.Prepared
                         or MiWinMa.Core.Transactions.TransactionStatus.PendingReboot
                         or MiWinMa.Core.Transactions.TransactionStatus.BootObserved
-                        or MiWinMa.Core.Transactions.TransactionStatus.BootCheckPassed
+                        or MiWinMa.Core.Transactions.TransactionStatus.AwaitingUserConfirmation
                         or MiWinMa.Core.Transactions.TransactionStatus.Failed,
                     automaticRollback,
                     recoveryHint));
@@ -938,10 +938,10 @@ public sealed class RecoveryService : IRecoveryService
         return status switch
         {
             MiWinMa.Core.Transactions.TransactionStatus.Prepared => "Vorbereitet",
-            MiWinMa.Core.Transactions.TransactionStatus.Succeeded => "Abgeschlossen",
+            MiWinMa.Core.Transactions.TransactionStatus.Completed => "Abgeschlossen",
             MiWinMa.Core.Transactions.TransactionStatus.PendingReboot => "Neustart ausstehend",
             MiWinMa.Core.Transactions.TransactionStatus.BootObserved => "Start beobachtet – Prüfung offen",
-            MiWinMa.Core.Transactions.TransactionStatus.BootCheckPassed => "Technisch geprüft – Bestätigung offen",
+            MiWinMa.Core.Transactions.TransactionStatus.AwaitingUserConfirmation => "Technisch geprüft – Bestätigung offen",
             MiWinMa.Core.Transactions.TransactionStatus.Confirmed => "Bestätigt",
             MiWinMa.Core.Transactions.TransactionStatus.RollbackRequested => "Rollback angefordert",
             MiWinMa.Core.Transactions.TransactionStatus.RolledBack => "Zurückgesetzt",

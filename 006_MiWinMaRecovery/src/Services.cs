@@ -6,7 +6,6 @@ using System.Text.Json;
 using Microsoft.Win32;
 using MiWinMa.Core.Logging;
 using MiWinMa.Core.Paths;
-using MiWinMa.Core.Safety;
 using MiWinMa.Core.Transactions;
 
 namespace MiWinMa.Recovery;
@@ -28,7 +27,7 @@ public sealed class BootSafetyService(ITransactionService transactions)
         // so a record marked pending in this session waits for a restart.
         var currentBootStartedAt = DateTimeOffset.UtcNow - TimeSpan.FromMilliseconds(Environment.TickCount64);
         var candidates = open
-            .Where(x => x.Status == TransactionStatus.PendingRebootVerification
+            .Where(x => x.Status == TransactionStatus.PendingReboot
                         && x.UpdatedAt.ToUniversalTime() < currentBootStartedAt)
             .ToArray();
 
@@ -96,7 +95,7 @@ public sealed class FileTransactionService : ITransactionService
     public Task<SystemTransaction> MarkPendingRebootAsync(Guid id, string? message = null, CancellationToken cancellationToken = default)
         => MutateAsync(id, tx =>
         {
-            tx.Status = TransactionStatus.PendingRebootVerification;
+            tx.Status = TransactionStatus.PendingReboot;
             tx.LastMessage = message;
         }, cancellationToken);
 
@@ -104,13 +103,13 @@ public sealed class FileTransactionService : ITransactionService
         => MutateAsync(id, tx =>
         {
             // Every observation counts as one boot attempt. The status leaves
-            // PendingRebootVerification, so the same record is not observed again unless it is
+            // PendingReboot, so the same record is not observed again unless it is
             // marked pending once more.
             tx.BootAttempts++;
             tx.TechnicalBootCheckPassed = technicalCheckPassed;
             tx.Status = technicalCheckPassed
                 ? TransactionStatus.AwaitingUserConfirmation
-                : TransactionStatus.TechnicalCheckFailed;
+                : TransactionStatus.BootObserved;
             tx.LastMessage = technicalCheckPassed
                 ? "Technische Startprüfung bestanden. Benutzerbestätigung steht aus."
                 : "Windows-Start wurde beobachtet, technische Prüfung aber nicht vollständig bestanden.";
@@ -151,7 +150,7 @@ public sealed class FileTransactionService : ITransactionService
             cancellationToken.ThrowIfCancellationRequested();
             var transaction = await ReadFileAsync(file, cancellationToken);
             // Files that cannot be read or parsed are skipped. Completed, Confirmed and RolledBack
-            // are final, while Failed, TechnicalCheckFailed and RollbackRequested stay open.
+            // are final, while Failed, BootObserved and RollbackRequested stay open.
             if (transaction is not null && transaction.Status is not TransactionStatus.Completed and not TransactionStatus.Confirmed and not TransactionStatus.RolledBack)
                 result.Add(transaction);
         }
@@ -251,4 +250,19 @@ public sealed class SafetyBackupManifest
     public string Status { get; set; } = "InProgress";
     public string? Message { get; set; }
     public List<SafetyBackupComponent> Components { get; set; } = [];
+}
+
+/// <summary>
+/// One part of a safety backup as the manifest records it; RelativePath is relative to the backup
+/// folder and stays empty for parts without files of their own.
+/// </summary>
+public sealed class SafetyBackupComponent
+{
+    public string Id { get; set; } = string.Empty;
+    public string DisplayName { get; set; } = string.Empty;
+    public string Status { get; set; } = string.Empty;
+    public string RelativePath { get; set; } = string.Empty;
+    public int FileCount { get; set; }
+    public long TotalBytes { get; set; }
+    public string? Message { get; set; }
 }

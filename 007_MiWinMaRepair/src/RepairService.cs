@@ -2,11 +2,6 @@ using MiWinMa.Core.Results;
 
 namespace MiWinMa.Repair;
 
-public interface IRepairService
-{
-    Task<OperationResult> AnalyzeWindowsIntegrityAsync(CancellationToken cancellationToken = default);
-}
-
 public sealed class RepairServiceStub : IRepairService
 {
     /// <summary>

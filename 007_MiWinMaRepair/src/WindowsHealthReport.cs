@@ -1,21 +1,6 @@
 namespace MiWinMa.Repair;
 
 /// <summary>
-/// 表示 Windows 组件存储可继续使用、需要修复或状态未知的综合状态。
-/// </summary>
-public enum WindowsComponentHealthState
-{
-	/// <summary>检查结果显示组件存储可以继续使用。</summary>
-	Healthy,
-
-	/// <summary>检查结果显示组件存储可修复或需要修复。</summary>
-	RepairRequired,
-
-	/// <summary>检查失败或输出无法可靠判断。</summary>
-	Unknown
-}
-
-/// <summary>
 /// 表示 Windows 组件存储健康检查汇总结果。
 /// </summary>
 /// <param name="State">综合状态。</param>
@@ -40,7 +25,7 @@ public sealed record WindowsHealthReport(
 	public bool CommandsSucceeded
 	{
 		// Only the two exit codes count, and both must be zero; State is not consulted, so this
-		// can be true while State is RepairRequired or Unknown.
+		// can be true while State is Repairable or Unknown.
 		get { return CheckHealthExitCode == 0 && AnalyzeExitCode == 0; }
 	}
 }

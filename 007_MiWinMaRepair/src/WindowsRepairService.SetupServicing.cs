@@ -316,7 +316,7 @@ public sealed partial class WindowsRepairService
                 Module = "WindowsRepair",
                 Action = "Windows-Setup-InPlace",
                 Description = "Windows Setup als In-Place-Reparatur/Upgrade unter Erhalt von Apps und Daten vorbereiten.",
-                Risk = RiskLevel.High,
+                Risk = RiskLevel.Red,
                 RollbackData = new(StringComparer.OrdinalIgnoreCase)
                 {
                     ["PreRepairSnapshot"] = snapshot.Path!,
@@ -485,7 +485,7 @@ public sealed partial class WindowsRepairService
                 Module = "WindowsRepair",
                 Action = "Windows-Setup-Downgrade",
                 Description = "Ältere Windows-ISO interaktiv öffnen. Windows Setup entscheidet die tatsächlich verfügbaren Beibehaltungsoptionen.",
-                Risk = RiskLevel.High,
+                Risk = RiskLevel.Red,
                 RollbackData = new(StringComparer.OrdinalIgnoreCase)
                 {
                     ["PreRepairSnapshot"] = snapshot.Path!,

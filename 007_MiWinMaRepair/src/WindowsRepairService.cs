@@ -240,7 +240,7 @@ public sealed partial class WindowsRepairService : IWindowsRepairService
                 Module = "WindowsRepair",
                 Action = "DISM-RestoreHealth",
                 Description = "Windows-Komponentenspeicher mit DISM /Online /Cleanup-Image /RestoreHealth reparieren.",
-                Risk = RiskLevel.Medium,
+                Risk = RiskLevel.Orange,
                 RollbackData = new(StringComparer.OrdinalIgnoreCase)
                 {
                     ["PreRepairSnapshot"] = snapshot.Path!,
@@ -356,7 +356,7 @@ public sealed partial class WindowsRepairService : IWindowsRepairService
                 Module = "WindowsRepair",
                 Action = "SFC-Scannow",
                 Description = "Geschützte Windows-Systemdateien prüfen und beschädigte Dateien aus dem Komponentenspeicher wiederherstellen.",
-                Risk = RiskLevel.Medium,
+                Risk = RiskLevel.Orange,
                 RollbackData = new(StringComparer.OrdinalIgnoreCase)
                 {
                     ["PreRepairSnapshot"] = snapshot.Path!,
@@ -511,7 +511,7 @@ public sealed partial class WindowsRepairService : IWindowsRepairService
                 Module = "WindowsRepair",
                 Action = "DISM-StartComponentCleanup",
                 Description = "Überholte Windows-Komponenten mit DISM /StartComponentCleanup bereinigen.",
-                Risk = RiskLevel.Medium,
+                Risk = RiskLevel.Orange,
                 RollbackData = new(StringComparer.OrdinalIgnoreCase)
                 {
                     ["PreRepairSnapshot"] = snapshot.Path!,
@@ -835,7 +835,7 @@ public sealed partial class WindowsRepairService : IWindowsRepairService
                 Module = "WindowsRepair",
                 Action = "DISM-RestoreHealth-LocalSource",
                 Description = "Windows-Komponentenspeicher mit einer geprüften lokalen ISO/WIM/ESD-Quelle reparieren.",
-                Risk = RiskLevel.Medium,
+                Risk = RiskLevel.Orange,
                 RollbackData = new(StringComparer.OrdinalIgnoreCase)
                 {
                     ["PreRepairSnapshot"] = snapshot.Path!,
@@ -1111,7 +1111,7 @@ public sealed partial class WindowsRepairService : IWindowsRepairService
                 Module = "WindowsRepair",
                 Action = "OS-Uninstall-Rollback",
                 Description = "Windows-eigene Rückkehr zur vorherigen Betriebssysteminstallation vorbereiten.",
-                Risk = RiskLevel.High,
+                Risk = RiskLevel.Red,
                 RollbackData = new(StringComparer.OrdinalIgnoreCase)
                 {
                     ["PreRepairSnapshot"] = snapshot.Path!,

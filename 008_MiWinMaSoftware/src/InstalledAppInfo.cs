@@ -43,3 +43,12 @@ public sealed record InstalledAppInfo(
         new[] { Name, Publisher, Version, Kind.ToString(), Source, RiskReason }
             .Where(x => !string.IsNullOrWhiteSpace(x)));
 }
+
+/// <summary>
+/// Desktop programs come first, so lists sorted by kind show them before Windows apps.
+/// </summary>
+public enum InstalledAppKind
+{
+    DesktopProgram,
+    WindowsApp
+}

@@ -26,10 +26,10 @@ public sealed record InstalledAppsAnalysisResult(
     /// <summary>
     /// 可执行卸载的数量。
     /// </summary>
-    public int RemovableCount => Apps.Count(x => x.CanRemove && x.Risk != MiWinMa.Core.Security.RiskLevel.Forbidden && x.Risk != MiWinMa.Core.Security.RiskLevel.High);
+    public int RemovableCount => Apps.Count(x => x.CanRemove && x.Risk != MiWinMa.Core.Security.RiskLevel.Protected && x.Risk != MiWinMa.Core.Security.RiskLevel.Red);
 
     /// <summary>
     /// 受保护或高风险数量。
     /// </summary>
-    public int ProtectedCount => Apps.Count(x => !x.CanRemove || x.Risk is MiWinMa.Core.Security.RiskLevel.High or MiWinMa.Core.Security.RiskLevel.Forbidden);
+    public int ProtectedCount => Apps.Count(x => !x.CanRemove || x.Risk is MiWinMa.Core.Security.RiskLevel.Red or MiWinMa.Core.Security.RiskLevel.Protected);
 }

@@ -204,11 +204,11 @@ public sealed class InstalledAppsService : IInstalledAppsService
         }
 
         // Only identifiers found in the fresh analysis survive, and they must still be removable
-        // and neither Blocked nor Dangerous. An id the UI invented or that became protected since
+        // and not Red. An id the UI invented or that became protected since
         // the last scan is silently dropped and counted in skipped.
         var selected = analysis.Apps
             .Where(x => requestedIds.Contains(x.Id))
-            .Where(x => x.CanRemove && x.Risk != RiskLevel.Blocked && x.Risk != RiskLevel.Dangerous)
+            .Where(x => x.CanRemove && x.Risk != RiskLevel.Red)
             .ToList();
 
         // Counted against the de-duplicated, non-blank request set, so duplicate or whitespace ids
@@ -266,9 +266,9 @@ public sealed class InstalledAppsService : IInstalledAppsService
                     Module = "Software.Apps",
                     Action = "UninstallSelectedApps",
                     Description = $"{selected.Count} ausgewählte App(s) deinstallieren",
-                    Risk = selected.Any(x => x.Risk == RiskLevel.Review)
-                        ? RiskLevel.Review
-                        : RiskLevel.Normal,
+                    Risk = selected.Any(x => x.Risk == RiskLevel.Orange)
+                        ? RiskLevel.Orange
+                        : RiskLevel.Green,
                     RollbackData = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
                     {
                         ["SnapshotFile"] = snapshotPath,
@@ -302,13 +302,13 @@ public sealed class InstalledAppsService : IInstalledAppsService
             // batch.
             try
             {
-                var result = app.Kind == InstalledAppKind.WindowsApp
+                var removal = app.Kind == InstalledAppKind.WindowsApp
                     ? await RemoveWindowsAppAsync(app).ConfigureAwait(false)
                     : await RemoveDesktopProgramAsync(app).ConfigureAwait(false);
 
-                restartRequired |= result.RequiresRestart;
+                restartRequired |= removal.RequiresRestart;
 
-                if (result.Success)
+                if (removal.Success)
                 {
                     removed++;
                     _logger.Info($"Deinstallation abgeschlossen/gestartet: {app.Name}", "Software");
@@ -317,8 +317,8 @@ public sealed class InstalledAppsService : IInstalledAppsService
                 else
                 {
                     failed++;
-                    errors.Add($"{app.Name}: {result.Message}");
-                    _logger.Warning($"Deinstallation fehlgeschlagen: {app.Name} – {result.Message}", "Software");
+                    errors.Add($"{app.Name}: {removal.Message}");
+                    _logger.Warning($"Deinstallation fehlgeschlagen: {app.Name} – {removal.Message}", "Software");
                     progress?.Report(new AppRemovalProgress(index + 1, selected.Count, app.Name, "Fehlgeschlagen"));
                 }
             }
@@ -481,7 +481,7 @@ public sealed class InstalledAppsService : IInstalledAppsService
                     var (risk, classification) = ClassifyDesktop(displayName, publisher, canRemove);
                     if (!canRemove)
                     {
-                        risk = RiskLevel.Blocked;
+                        risk = RiskLevel.Red;
                         classification = "Kein gültiger Deinstallationsbefehl registriert.";
                     }
 
@@ -494,7 +494,7 @@ public sealed class InstalledAppsService : IInstalledAppsService
                         estimatedSizeBytes,
                         risk,
                         classification,
-                        canRemove && risk != RiskLevel.Blocked && risk != RiskLevel.Dangerous,
+                        canRemove && risk != RiskLevel.Red,
                         requiresAdmin,
                         source,
                         uninstallString,
@@ -520,7 +520,7 @@ public sealed class InstalledAppsService : IInstalledAppsService
     {
         if (!canRemove)
         {
-            return (RiskLevel.Blocked, "Kein Deinstallationsbefehl vorhanden.");
+            return (RiskLevel.Red, "Kein Deinstallationsbefehl vorhanden.");
         }
 
         // Protected tokens are checked before review tokens, so a name matching both is Blocked.
@@ -528,15 +528,15 @@ public sealed class InstalledAppsService : IInstalledAppsService
         var haystack = $"{name} {publisher}".ToLowerInvariant();
         if (ProtectedDesktopTokens.Any(token => haystack.Contains(token, StringComparison.OrdinalIgnoreCase)))
         {
-            return (RiskLevel.Blocked, "Laufzeit-/Systemkomponente. Andere Programme können davon abhängen.");
+            return (RiskLevel.Red, "Laufzeit-/Systemkomponente. Andere Programme können davon abhängen.");
         }
 
         if (ReviewDesktopTokens.Any(token => haystack.Contains(token, StringComparison.OrdinalIgnoreCase)))
         {
-            return (RiskLevel.Review, "Treiber-, Hardware-, Netzwerk- oder Windows-nahe Software. Vor dem Entfernen prüfen.");
+            return (RiskLevel.Orange, "Treiber-, Hardware-, Netzwerk- oder Windows-nahe Software. Vor dem Entfernen prüfen.");
         }
 
-        return (RiskLevel.Normal, "Normales deinstallierbares Desktop-Programm.");
+        return (RiskLevel.Green, "Normales deinstallierbares Desktop-Programm.");
     }
 
     private async Task<(List<InstalledAppInfo> Apps, string? Error)> ReadWindowsAppsAsync(
@@ -599,7 +599,7 @@ public sealed class InstalledAppsService : IInstalledAppsService
                     0,
                     risk,
                     classification,
-                    !nonRemovable && risk != RiskLevel.Blocked && risk != RiskLevel.Dangerous,
+                    !nonRemovable && risk != RiskLevel.Red,
                     false,
                     "Windows AppX (aktueller Benutzer)",
                     null,
@@ -632,7 +632,7 @@ public sealed class InstalledAppsService : IInstalledAppsService
         if (nonRemovable ||
             ProtectedAppxTokens.Any(token => lower.Contains(token.ToLowerInvariant(), StringComparison.Ordinal)))
         {
-            return (RiskLevel.Blocked, "Windows-System-/Store-Infrastruktur. MiWinMa schützt diese Komponente.");
+            return (RiskLevel.Red, "Windows-System-/Store-Infrastruktur. MiWinMa schützt diese Komponente.");
         }
 
         var microsoftPackage = publisher.Contains("Microsoft", StringComparison.OrdinalIgnoreCase) ||
@@ -643,15 +643,15 @@ public sealed class InstalledAppsService : IInstalledAppsService
         // instead of Review.
         if (FriendlyWindowsAppNames.ContainsKey(technicalName))
         {
-            return (RiskLevel.Normal, "Optionale Windows-App/Tool. Bei Bedarf später über den Microsoft Store erneut installierbar.");
+            return (RiskLevel.Green, "Optionale Windows-App/Tool. Bei Bedarf später über den Microsoft Store erneut installierbar.");
         }
 
         if (microsoftPackage)
         {
-            return (RiskLevel.Review, "Windows-/Microsoft-App. Funktion vor dem Entfernen prüfen.");
+            return (RiskLevel.Orange, "Windows-/Microsoft-App. Funktion vor dem Entfernen prüfen.");
         }
 
-        return (RiskLevel.Normal, "Benutzerbezogene Store-/AppX-App.");
+        return (RiskLevel.Green, "Benutzerbezogene Store-/AppX-App.");
     }
 
     private static async Task<RemovalCommandResult> RemoveWindowsAppAsync(InstalledAppInfo app)

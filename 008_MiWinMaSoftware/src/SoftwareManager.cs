@@ -1,4 +1,3 @@
-using Lorveza.MiWinMa.Core;
 using System.Security.Cryptography;
 
 namespace MiWinMa.Software;

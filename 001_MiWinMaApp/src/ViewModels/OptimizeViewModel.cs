@@ -576,20 +576,20 @@ public sealed class OptimizeViewModel : SectionViewModel
 
     private static void ShowResult(MiWinMa.Core.Results.OperationResult result, string title)
     {
-        // A Noop result shows no dialog; its message still reaches the status text through
+        // A Skipped result shows no dialog; its message still reaches the status text through
         // BuildResultText at the call site.
-        if (result.State == MiWinMa.Core.Results.OperationState.Noop)
+        if (result.State == MiWinMa.Core.Results.OperationState.Skipped)
         {
             return;
         }
 
-        // PartialSuccess and RequiresReboot get a warning icon; Success and any other state get
+        // Warning and RequiresRestart get a warning icon; Success and any other state get
         // the information icon.
         var image = result.State switch
         {
             MiWinMa.Core.Results.OperationState.Failed => MessageBoxImage.Error,
-            MiWinMa.Core.Results.OperationState.PartialSuccess => MessageBoxImage.Warning,
-            MiWinMa.Core.Results.OperationState.RequiresReboot => MessageBoxImage.Warning,
+            MiWinMa.Core.Results.OperationState.Warning => MessageBoxImage.Warning,
+            MiWinMa.Core.Results.OperationState.RequiresRestart => MessageBoxImage.Warning,
             _ => MessageBoxImage.Information
         };
 

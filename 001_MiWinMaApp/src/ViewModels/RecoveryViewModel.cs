@@ -702,20 +702,20 @@ public sealed class RecoveryViewModel : SectionViewModel
     }
 
     /// <summary>
-    /// Planned results show no dialog at all. Any OperationState not listed below falls back to the
+    /// Skipped results show no dialog at all. Any OperationState not listed below falls back to the
     /// Information icon.
     /// </summary>
     private static void ShowResult(OperationResult result, string title)
     {
-        if (result.State == OperationState.Planned)
+        if (result.State == OperationState.Skipped)
         {
             return;
         }
 
         var image = result.State switch
         {
-            OperationState.Succeeded or OperationState.CompletedWithWarnings => MessageBoxImage.Information,
-            OperationState.Cancelled or OperationState.RequiresConfirmation => MessageBoxImage.Warning,
+            OperationState.Success or OperationState.Warning => MessageBoxImage.Information,
+            OperationState.Cancelled => MessageBoxImage.Warning,
             OperationState.Failed => MessageBoxImage.Error,
             _ => MessageBoxImage.Information,
         };

@@ -271,7 +271,7 @@ public sealed class RegistryCleanupViewModel : ObservableObject
     private void RefreshSelectionSummary()
     {
         SelectedCount = Items.Count(x => x.IsSelected);
-        OnPropertyChanged(nameof(SelectionText));
+        Raise(nameof(SelectionText));
 
         // Only selected items count, so clearing the selection also clears the admin requirement.
         RequiresAdministratorForSelection = Items.Any(x => x.IsSelected && x.RequiresAdministrator);
@@ -295,7 +295,7 @@ public sealed class RegistryCleanupViewModel : ObservableObject
         foreach (var item in Items)
         {
             // Replaces the whole selection: non-safe items are deselected, not left as they were.
-            item.IsSelected = item.Risk == RiskLevel.Safe;
+            item.IsSelected = item.Risk == RiskLevel.Green;
         }
 
         RefreshSelectionSummary();
@@ -354,9 +354,9 @@ public sealed class RegistryCleanupItemViewModel : ObservableObject
     /// </summary>
     public string RiskText => Risk switch
     {
-        RiskLevel.Safe => "Grün – sicher",
-        RiskLevel.Review => "Orange – prüfen",
-        RiskLevel.Blocked => "Rot – gesperrt",
+        RiskLevel.Green => "Grün – sicher",
+        RiskLevel.Orange => "Orange – prüfen",
+        RiskLevel.Red => "Rot – gesperrt",
         _ => "Geschützt"
     };
 

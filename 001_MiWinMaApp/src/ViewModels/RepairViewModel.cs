@@ -523,7 +523,7 @@ public sealed class RepairViewModel : SectionViewModel
         var safe = _allUsbGroups.Count(x => x.CanSafeCleanup);
         // "Orange" counts only disconnected groups that need manual review; present groups are
         // never counted here, whatever their safety value.
-        var manual = _allUsbGroups.Count(x => !x.IsPresent && x.CleanupSafety == UsbCleanupSafety.ManualReview);
+        var manual = _allUsbGroups.Count(x => !x.IsPresent && x.CleanupSafety == UsbCleanupSafety.Review);
         var problems = _allUsbGroups.Count(x => x.HasProblem);
         var displayed =
             $"{_allUsbGroups.Count} physische Geräte · {result.TotalCount} PnP-Funktionen · {present} vorhanden · " +
@@ -645,8 +645,8 @@ public sealed class RepairViewModel : SectionViewModel
         // A controller can sit anywhere in the group, not only as the primary device, so all
         // members are checked. Controllers never get stage 1 actions (re-enumerate or restart);
         // they are handled only by the stage 3 path computed just above.
-        var usbControllerSelected = selected.Members.Any(x => x.Kind == UsbDeviceKind.UsbController) ||
-                                    primary.Kind == UsbDeviceKind.UsbController;
+        var usbControllerSelected = selected.Members.Any(x => x.Kind == UsbDeviceKind.HostController) ||
+                                    primary.Kind == UsbDeviceKind.HostController;
 
         if (usbControllerSelected)
         {
@@ -670,7 +670,7 @@ public sealed class RepairViewModel : SectionViewModel
 
         // A present keyboard/mouse or storage function in the group blocks the direct restart.
         // Disabling those functions could cut input or risk data on the drive.
-        if (selected.Members.Any(x => x.IsPresent && x.Kind == UsbDeviceKind.KeyboardOrMouse))
+        if (selected.Members.Any(x => x.IsPresent && x.Kind == UsbDeviceKind.Hid))
         {
             UsbDeepRepairHint =
                 "Das physische Gerät enthält eine aktive Maus/Tastatur bzw. HID-Funktion. Direktes Disable/Enable ist geschützt; Zweig-Neuerkennung bleibt möglich.";
@@ -728,7 +728,7 @@ public sealed class RepairViewModel : SectionViewModel
 
         // For a controller selection, the reinstall flag keeps the group's value but hub rebuild
         // stays locked. This return happens before the hub search result is used.
-        if (selected.PrimaryDevice.Kind == UsbDeviceKind.UsbController)
+        if (selected.PrimaryDevice.Kind == UsbDeviceKind.HostController)
         {
             UsbDeepRepair2Hint =
                 "Hostcontroller bleibt geschützt. Deep Repair arbeitet nur unterhalb des Controllers.";
@@ -772,7 +772,7 @@ public sealed class RepairViewModel : SectionViewModel
         // These counts are informational only. HID and audio devices do not block a rebuild (the
         // sensitivity rule ignores them unless filters or a third-party driver apply), but they
         // are announced because they will drop out briefly.
-        var hid = hubDescendants.Count(x => x.IsPresent && x.Kind == UsbDeviceKind.KeyboardOrMouse);
+        var hid = hubDescendants.Count(x => x.IsPresent && x.Kind == UsbDeviceKind.Hid);
         var audio = hubDescendants.Count(x => x.IsPresent && x.Kind == UsbDeviceKind.Audio);
         var protectedParts = new List<string>();
 
@@ -838,7 +838,7 @@ public sealed class RepairViewModel : SectionViewModel
             .Count(x => x.Kind == UsbDeviceKind.Hub);
 
         var hid = activeFunctions
-            .Count(x => x.Kind == UsbDeviceKind.KeyboardOrMouse);
+            .Count(x => x.Kind == UsbDeviceKind.Hid);
 
         var audio = activeFunctions
             .Count(x => x.Kind == UsbDeviceKind.Audio);
@@ -895,7 +895,7 @@ public sealed class RepairViewModel : SectionViewModel
         foreach (var candidate in selected.Members
                      .OrderByDescending(x => x.IsPresent))
         {
-            if (candidate.IsPresent && candidate.Kind == UsbDeviceKind.UsbController)
+            if (candidate.IsPresent && candidate.Kind == UsbDeviceKind.HostController)
                 return candidate;
 
             var currentParentId = candidate.ParentInstanceId;
@@ -912,7 +912,7 @@ public sealed class RepairViewModel : SectionViewModel
                 if (parent is null)
                     break;
 
-                if (parent.IsPresent && parent.Kind == UsbDeviceKind.UsbController)
+                if (parent.IsPresent && parent.Kind == UsbDeviceKind.HostController)
                     return parent;
 
                 currentParentId = parent.ParentInstanceId;
@@ -950,7 +950,7 @@ public sealed class RepairViewModel : SectionViewModel
             if (parent.IsPresent && parent.Kind == UsbDeviceKind.Hub)
                 return parent;
 
-            if (parent.Kind == UsbDeviceKind.UsbController)
+            if (parent.Kind == UsbDeviceKind.HostController)
                 break;
 
             currentParentId = parent.ParentInstanceId;
@@ -1051,7 +1051,7 @@ public sealed class RepairViewModel : SectionViewModel
                 if (!seen.Add(child.InstanceId))
                     continue;
 
-                if (child.IsPresent && child.Kind is UsbDeviceKind.KeyboardOrMouse or UsbDeviceKind.MassStorage)
+                if (child.IsPresent && child.Kind is UsbDeviceKind.Hid or UsbDeviceKind.MassStorage)
                     return true;
 
                 queue.Enqueue(child.InstanceId);

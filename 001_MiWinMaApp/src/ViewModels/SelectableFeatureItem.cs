@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using MiWinMa.Core;
+using MiWinMa.Core.Security;
 using MiWinMa.Optimize;
 
 namespace MiWinMa.App.ViewModels;
@@ -28,7 +28,7 @@ public sealed class SelectableFeatureItem : ObservableObject
     /// <summary>
     /// The text is the enum member's name, fixed for every feature.
     /// </summary>
-    public string RiskText => nameof(OperationRisk.Orange);
+    public string RiskText => nameof(RiskLevel.Orange);
 
     public bool IsSelected
     {

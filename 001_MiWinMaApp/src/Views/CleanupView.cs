@@ -73,7 +73,7 @@ public partial class CleanupView : System.Windows.Controls.UserControl
             .ToArray();
         // Orange (Yellow risk) items are counted so the dialog can point out that they were chosen
         // on purpose.
-        var cautiousItems = selectedItems.Count(x => x.Risk == RiskLevel.Yellow);
+        var cautiousItems = selectedItems.Count(x => x.Risk == RiskLevel.Orange);
 
         // At most 8 entries are listed so the dialog stays readable. With 11 selected, 8 lines are
         // shown plus "... und 3 weitere".
@@ -231,10 +231,10 @@ public partial class CleanupView : System.Windows.Controls.UserControl
             return;
         }
 
-        var cautiousItems = selectedItems.Count(x => x.Risk == RiskLevel.Yellow);
+        var cautiousItems = selectedItems.Count(x => x.Risk == RiskLevel.Orange);
         // Windows apps and tools are counted apart because the dialog says they are removed only
         // for the current user.
-        var windowsStoreItems = selectedItems.Count(x => x.Kind == Software.InstalledAppKind.WindowsAppOrTool);
+        var windowsStoreItems = selectedItems.Count(x => x.Kind == Software.InstalledAppKind.WindowsApp);
 
         // The preview shows up to 10 apps. With 14 selected it adds "... und 4 weitere".
         var preview = string.Join(
@@ -360,7 +360,7 @@ public partial class CleanupView : System.Windows.Controls.UserControl
             return;
         }
 
-        var cautiousItems = selectedItems.Count(x => x.Risk == RiskLevel.Yellow);
+        var cautiousItems = selectedItems.Count(x => x.Risk == RiskLevel.Orange);
         var preview = string.Join(
             "\n",
             selectedItems

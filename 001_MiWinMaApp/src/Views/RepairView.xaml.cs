@@ -389,9 +389,9 @@ public partial class RepairView : UserControl
 
         var result = await viewModel.ResetWinsockAsync();
         // Winsock and the update cache pick exactly one dialog: the restart notice for
-        // RestartRequired, otherwise the normal result box, which also swallows a null result.
+        // RequiresRestart, otherwise the normal result box, which also swallows a null result.
         if (result is not null &&
-            result.State == MiWinMa.Core.Results.OperationState.RestartRequired)
+            result.State == MiWinMa.Core.Results.OperationState.RequiresRestart)
         {
             ShowRestartNoticeIfNeeded(result);
         }
@@ -585,10 +585,10 @@ public partial class RepairView : UserControl
         }
 
         var result = await viewModel.ResetWindowsUpdateCacheAsync();
-        // Same single-dialog rule as the Winsock reset: RestartRequired goes to the restart notice
+        // Same single-dialog rule as the Winsock reset: RequiresRestart goes to the restart notice
         // only, every other result to the normal result box.
         if (result is not null &&
-            result.State == MiWinMa.Core.Results.OperationState.RestartRequired)
+            result.State == MiWinMa.Core.Results.OperationState.RequiresRestart)
         {
             ShowRestartNoticeIfNeeded(result);
         }
@@ -803,7 +803,7 @@ public partial class RepairView : UserControl
         }
 
         // Both dialogs can appear here: the operation result first, then the restart notice if the
-        // state is RestartRequired. That state shows the same Message and Details twice.
+        // state is RequiresRestart. That state shows the same Message and Details twice.
         var result = await viewModel.InitiateWindowsRollbackAsync();
         ShowOperationResult(result, "MiWinMa – Windows-Rollback");
         ShowRestartNoticeIfNeeded(result);
@@ -961,15 +961,15 @@ public partial class RepairView : UserControl
         }
 
         var result = await viewModel.StartWindowsDowngradeAsync();
-        // As with rollback, a RestartRequired result shows both the result box and the restart
+        // As with rollback, a RequiresRestart result shows both the result box and the restart
         // notice.
         ShowOperationResult(result, "MiWinMa – Windows-Downgrade");
         ShowRestartNoticeIfNeeded(result);
     }
 
     /// <summary>
-    /// Shows an operation result as one message box; a null result shows nothing. Only Succeeded
-    /// gets the information icon; NoChangeNeeded and RestartRequired get a warning, and every other
+    /// Shows an operation result as one message box; a null result shows nothing. Only Success
+    /// gets the information icon; Warning and RequiresRestart get a warning, and every other
     /// state gets an error icon.
     /// </summary>
     private static void ShowOperationResult(
@@ -991,9 +991,9 @@ public partial class RepairView : UserControl
 
         var image = result.State switch
         {
-            MiWinMa.Core.Results.OperationState.Succeeded => MessageBoxImage.Information,
-            MiWinMa.Core.Results.OperationState.NoChangeNeeded => MessageBoxImage.Warning,
-            MiWinMa.Core.Results.OperationState.RestartRequired => MessageBoxImage.Warning,
+            MiWinMa.Core.Results.OperationState.Success => MessageBoxImage.Information,
+            MiWinMa.Core.Results.OperationState.Warning => MessageBoxImage.Warning,
+            MiWinMa.Core.Results.OperationState.RequiresRestart => MessageBoxImage.Warning,
             _ => MessageBoxImage.Error
         };
 
@@ -1005,7 +1005,7 @@ public partial class RepairView : UserControl
     }
 
     /// <summary>
-    /// Shows the restart notice only for RestartRequired; any other state, or a null result, shows
+    /// Shows the restart notice only for RequiresRestart; any other state, or a null result, shows
     /// nothing. Unlike ShowOperationResult, Details are concatenated unchecked, so a null or empty
     /// Details still leaves the blank-line separators in the text.
     /// </summary>
@@ -1013,7 +1013,7 @@ public partial class RepairView : UserControl
         MiWinMa.Core.Results.OperationResult? result)
     {
         if (result is null ||
-            result.State != MiWinMa.Core.Results.OperationState.RestartRequired)
+            result.State != MiWinMa.Core.Results.OperationState.RequiresRestart)
         {
             return;
         }

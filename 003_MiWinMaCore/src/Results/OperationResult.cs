@@ -6,7 +6,11 @@ public enum OperationState
     Warning,
     Failed,
     Cancelled,
-    RequiresRestart
+    RequiresRestart,
+    /// <summary>
+    /// Nothing was done, for example nothing to restore or an action that was only started.
+    /// </summary>
+    Skipped
 }
 
 public sealed record OperationResult(OperationState State, string Message, string? Details = null, bool RollbackAvailable = false)
