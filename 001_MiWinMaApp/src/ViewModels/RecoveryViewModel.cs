@@ -55,12 +55,12 @@ public sealed class RecoveryViewModel : SectionViewModel
         SelectBackupRootCommand = new AsyncRelayCommand(async () => await SelectBackupRootAsync(), () => !IsBusy);
         CreateSafetyBackupCommand = new AsyncRelayCommand(async () => await CreateSafetyBackupAsync(), () => !IsBusy && HasAnyBackupOption);
         VerifySelectedBackupCommand = new AsyncRelayCommand(async () => await VerifySelectedBackupAsync(), () => !IsBusy && SelectedBackup is not null);
-        OpenSelectedBackupCommand = new RelayCommand(OpenSelectedBackup, () => !IsBusy && SelectedBackup is not null);
+        OpenSelectedBackupCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(OpenSelectedBackup, () => !IsBusy && SelectedBackup is not null);
         RestoreDriversCommand = new AsyncRelayCommand(async () => await RestoreDriversAsync(), () => !IsBusy && SelectedBackup?.HasDriverBackup == true);
         CreateRestorePointCommand = new AsyncRelayCommand(async () => await CreateRestorePointAsync(), () => !IsBusy);
-        OpenSystemRestoreCommand = new RelayCommand(() => ShowResult(_recovery.OpenSystemRestore(), "Systemwiederherstellung"), () => !IsBusy);
-        OpenSystemProtectionCommand = new RelayCommand(() => ShowResult(_recovery.OpenSystemProtection(), "Systemschutz"), () => !IsBusy);
-        OpenRecoverySettingsCommand = new RelayCommand(() => ShowResult(_recovery.OpenRecoverySettings(), "Windows-Recovery"), () => !IsBusy);
+        OpenSystemRestoreCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(() => ShowResult(_recovery.OpenSystemRestore(), "Systemwiederherstellung"), () => !IsBusy);
+        OpenSystemProtectionCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(() => ShowResult(_recovery.OpenSystemProtection(), "Systemschutz"), () => !IsBusy);
+        OpenRecoverySettingsCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(() => ShowResult(_recovery.OpenRecoverySettings(), "Windows-Recovery"), () => !IsBusy);
         SelectSystemImageTargetCommand = new AsyncRelayCommand(async () => await SelectSystemImageTargetAsync(), () => !IsBusy);
         CreateSystemImageCommand = new AsyncRelayCommand(async () => await CreateSystemImageAsync(), () => !IsBusy && !string.IsNullOrWhiteSpace(SystemImageTarget));
         RunBootCheckCommand = new AsyncRelayCommand(async () => await RunBootCheckAsync(), () => !IsBusy);
