@@ -777,7 +777,7 @@ public sealed class InstalledAppsService : IInstalledAppsService
         return await RunRemovalProcessAsync(psi).ConfigureAwait(false);
     }
 
-    private static bool TrySplitRegisteredCommand(
+    internal static bool TrySplitRegisteredCommand(
         string command,
         out string executable,
         out string arguments,
@@ -856,7 +856,7 @@ public sealed class InstalledAppsService : IInstalledAppsService
         return true;
     }
 
-    private static string NormalizeMsiUninstallArguments(string arguments)
+    internal static string NormalizeMsiUninstallArguments(string arguments)
     {
         // Leading whitespace is kept and only the first two characters of the switch are replaced.
         // Example: " /I{...}" becomes " /X{...}".
@@ -899,7 +899,11 @@ public sealed class InstalledAppsService : IInstalledAppsService
         // (1605) is counted as removed rather than failed. 1641 and 3010 also set RequiresRestart,
         // which later routes the transaction to MarkPendingRebootAsync. Any other code is a
         // failure whose message carries stderr, or stdout when stderr is blank.
-        return process.ExitCode switch
+        return FromExitCode(process.ExitCode, error, output);
+    }
+
+    internal static RemovalCommandResult FromExitCode(int exitCode, string error, string output) =>
+        exitCode switch
         {
             0 => new RemovalCommandResult(true, false, "Deinstallation abgeschlossen."),
             1605 => new RemovalCommandResult(true, false, "Produkt war bereits nicht mehr installiert."),
@@ -908,9 +912,8 @@ public sealed class InstalledAppsService : IInstalledAppsService
             1602 => new RemovalCommandResult(false, false, "Deinstallation wurde abgebrochen."),
             1603 => new RemovalCommandResult(false, false, "Windows Installer meldet einen schwerwiegenden Deinstallationsfehler (1603)."),
             1618 => new RemovalCommandResult(false, false, "Eine andere Windows-Installer-Installation/Deinstallation läuft bereits (1618)."),
-            _ => new RemovalCommandResult(false, false, $"Exitcode {process.ExitCode}: {CleanProcessError(error, output)}")
+            _ => new RemovalCommandResult(false, false, $"Exitcode {exitCode}: {CleanProcessError(error, output)}")
         };
-    }
 
     private static async Task<ProcessCapture> RunPowerShellAsync(
         string script,
@@ -1030,7 +1033,7 @@ public sealed class InstalledAppsService : IInstalledAppsService
 
     private sealed record ProcessCapture(int ExitCode, string Output, string Error);
 
-    private sealed record RemovalCommandResult(
+    internal sealed record RemovalCommandResult(
         bool Success,
         bool RequiresRestart,
         string Message);
