@@ -40,15 +40,15 @@ public sealed class OptimizeViewModel : SectionViewModel
         // through NotifyCommandState.
         AnalyzeAllCommand = new AsyncRelayCommand(async () => await AnalyzeAllAsync(), () => !IsBusy);
         AnalyzeStartupCommand = new AsyncRelayCommand(async () => await AnalyzeStartupAsync(), () => !IsBusy);
-        SelectRecommendedStartupCommand = new RelayCommand(SelectRecommendedStartup, () => !IsBusy && StartupItems.Count > 0);
-        ClearStartupSelectionCommand = new RelayCommand(ClearStartupSelection, () => !IsBusy && StartupItems.Count > 0);
+        SelectRecommendedStartupCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(SelectRecommendedStartup, () => !IsBusy && StartupItems.Count > 0);
+        ClearStartupSelectionCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(ClearStartupSelection, () => !IsBusy && StartupItems.Count > 0);
         // The Disable button is enabled only while at least one unprotected entry is selected;
         // UpdateStartupSelection re-evaluates this after each change.
         DisableStartupCommand = new AsyncRelayCommand(async () => await DisableStartupAsync(), () => !IsBusy && StartupItems.Any(x => x.IsSelected && !x.Protected));
         RestoreStartupCommand = new AsyncRelayCommand(async () => await RestoreStartupAsync(), () => !IsBusy);
 
         AnalyzeTinyCommand = new AsyncRelayCommand(async () => await AnalyzeTinyAsync(), () => !IsBusy);
-        ClearTinySelectionCommand = new RelayCommand(ClearTinySelection, () => !IsBusy && TinyItems.Count > 0);
+        ClearTinySelectionCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(ClearTinySelection, () => !IsBusy && TinyItems.Count > 0);
         DisableTinyCommand = new AsyncRelayCommand(async () => await DisableTinyAsync(), () => !IsBusy && TinyItems.Any(x => x.IsSelected));
         RestoreTinyCommand = new AsyncRelayCommand(async () => await RestoreTinyAsync(), () => !IsBusy);
 
