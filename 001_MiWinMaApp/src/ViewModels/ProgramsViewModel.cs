@@ -80,14 +80,14 @@ public sealed class ProgramsViewModel : SectionViewModel
         ScanUpdatesCommand = new AsyncRelayCommand(ScanUpdatesAsync, () => !IsBusy);
         RefreshSourcesCommand = new AsyncRelayCommand(RefreshSourcesAsync, () => !IsBusy);
         // Select-all is enabled only while some row with an available update is still unticked.
-        SelectUpdatesCommand = new RelayCommand(SelectAllUpdates, () => !IsBusy && Updates.Any(x => x.IsUpdateAvailable && !x.IsSelected));
-        ClearUpdatesCommand = new RelayCommand(ClearUpdateSelection, () => !IsBusy && Updates.Any(x => x.IsSelected));
+        SelectUpdatesCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(SelectAllUpdates, () => !IsBusy && Updates.Any(x => x.IsUpdateAvailable && !x.IsSelected));
+        ClearUpdatesCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(ClearUpdateSelection, () => !IsBusy && Updates.Any(x => x.IsSelected));
         UpgradeSelectedCommand = new AsyncRelayCommand(UpgradeSelectedAsync, () => CanUpgradeSelected);
         SearchCommand = new AsyncRelayCommand(SearchAsync, () => !IsBusy && SearchText.Trim().Length >= 2);
         InstallSelectedCommand = new AsyncRelayCommand(InstallSelectedAsync, () => !IsBusy && SelectedSearchPackage is not null);
         InstallCatalogSelectedCommand = new AsyncRelayCommand(InstallCatalogSelectedAsync, () => !IsBusy && CuratedProgramItem.AllItems.Any(x => x.IsSelected));
-        SelectVisibleCatalogCommand = new RelayCommand(SelectVisibleCatalog, () => !IsBusy && CatalogPrograms.Any(x => x.CanSelectForInstall && !x.IsSelected));
-        ClearCatalogSelectionCommand = new RelayCommand(ClearCatalogSelection, () => !IsBusy && CuratedProgramItem.AllItems.Any(x => x.IsSelected));
+        SelectVisibleCatalogCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(SelectVisibleCatalog, () => !IsBusy && CatalogPrograms.Any(x => x.CanSelectForInstall && !x.IsSelected));
+        ClearCatalogSelectionCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(ClearCatalogSelection, () => !IsBusy && CuratedProgramItem.AllItems.Any(x => x.IsSelected));
         SelectOfflineFolderCommand = new AsyncRelayCommand(SelectOfflineFolderAsync, () => !IsBusy);
         DownloadOfflineCommand = new AsyncRelayCommand(DownloadOfflineAsync, () => CanDownloadOffline);
 
