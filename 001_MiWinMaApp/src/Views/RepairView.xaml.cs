@@ -429,8 +429,8 @@ public partial class RepairView : UserControl
             {
                 MiWinMa.Repair.WindowsComponentHealthState.Healthy => MessageBoxImage.Information,
                 MiWinMa.Repair.WindowsComponentHealthState.Repairable => MessageBoxImage.Warning,
-                MiWinMa.Repair.WindowsComponentHealthState.NotHealthy => MessageBoxImage.Error,
-                MiWinMa.Repair.WindowsComponentHealthState.Repaired => MessageBoxImage.Error,
+                MiWinMa.Repair.WindowsComponentHealthState.NotRepairable => MessageBoxImage.Error,
+                MiWinMa.Repair.WindowsComponentHealthState.Error => MessageBoxImage.Error,
                 _ => MessageBoxImage.Warning
             });
     }
@@ -531,8 +531,8 @@ public partial class RepairView : UserControl
             report.State switch
             {
                 MiWinMa.Repair.WindowsUpdateHealthState.Healthy => MessageBoxImage.Information,
-                MiWinMa.Repair.WindowsUpdateHealthState.NeedsAttention => MessageBoxImage.Warning,
-                MiWinMa.Repair.WindowsUpdateHealthState.Repaired => MessageBoxImage.Error,
+                MiWinMa.Repair.WindowsUpdateHealthState.Attention => MessageBoxImage.Warning,
+                MiWinMa.Repair.WindowsUpdateHealthState.Broken => MessageBoxImage.Error,
                 _ => MessageBoxImage.Warning
             });
     }
@@ -680,7 +680,7 @@ public partial class RepairView : UserControl
             report.Summary,
             "MiWinMa – Reparaturquelle geprüft",
             MessageBoxButton.OK,
-            report.HasCompatibleImage
+            report.RecommendedIndex is not null
                 ? MessageBoxImage.Information
                 : MessageBoxImage.Warning);
     }
@@ -785,7 +785,7 @@ public partial class RepairView : UserControl
         // A target outside regular support needs an extra confirmation after the first one;
         // declining it cancels the whole rollback.
         if (report.PreviousSupportState ==
-                MiWinMa.Repair.WindowsSupportState.OutsideSupport)
+                MiWinMa.Repair.WindowsSupportState.OutOfSupport)
         {
             var outsideSupportConfirmation = MessageBox.Show(
                 "ACHTUNG: Die Zielversion liegt außerhalb des regulären Microsoft-Supports.\n\n" +
@@ -842,7 +842,7 @@ public partial class RepairView : UserControl
             "\n\nDies war nur der Windows-Setup-Kompatibilitätsscan. Es wurde keine Windows-Installation gestartet.",
             "MiWinMa – In-Place/Hardcore geprüft",
             MessageBoxButton.OK,
-            report.SupportState == MiWinMa.Repair.WindowsSupportState.OutsideSupport
+            report.SupportState == MiWinMa.Repair.WindowsSupportState.OutOfSupport
                 ? MessageBoxImage.Warning
                 : report.CanStartAutomaticRepair || report.CanStartInteractiveDowngrade
                     ? MessageBoxImage.Information
@@ -885,7 +885,7 @@ public partial class RepairView : UserControl
         // Outside-support targets need a second Yes; the support check comes after the general
         // confirmation, so two dialogs appear in a row.
         if (report.SupportState ==
-            MiWinMa.Repair.WindowsSupportState.OutsideSupport)
+            MiWinMa.Repair.WindowsSupportState.OutOfSupport)
         {
             var outsideSupportConfirmation = MessageBox.Show(
                 "Die gewählte Windows-Version liegt außerhalb des regulären Microsoft-Supports.\n\n" +
@@ -943,7 +943,7 @@ public partial class RepairView : UserControl
         // Same second confirmation as the in-place repair when the downgrade target is outside
         // regular support.
         if (report.SupportState ==
-            MiWinMa.Repair.WindowsSupportState.OutsideSupport)
+            MiWinMa.Repair.WindowsSupportState.OutOfSupport)
         {
             var outsideSupportConfirmation = MessageBox.Show(
                 "LETZTE WARNUNG: Die gewählte Downgrade-Version liegt außerhalb des regulären Microsoft-Supports.\n\n" +
