@@ -72,8 +72,8 @@ public sealed class UpdatesViewModel : SectionViewModel
             await ScanOfflineAsync();
         }, () => CanScan);
 
-        SelectAvailableCommand = new RelayCommand(SelectAvailable, () => CanSelectAvailable);
-        ClearSelectionCommand = new RelayCommand(ClearSelection, () => CanClearSelection);
+        SelectAvailableCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(SelectAvailable, () => CanSelectAvailable);
+        ClearSelectionCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(ClearSelection, () => CanClearSelection);
         InstallSelectedCommand = new AsyncRelayCommand(async () =>
         {
             await InstallSelectedAsync();
@@ -603,7 +603,7 @@ public sealed class UpdatesViewModel : SectionViewModel
     private void InitializeMicrosoft365Commands()
     {
         AnalyzeM365Command = new AsyncRelayCommand(AnalyzeM365Async, () => CanAnalyzeM365);
-        SelectOdtCommand = new RelayCommand(SelectOdt, () => CanSelectOdt);
+        SelectOdtCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(SelectOdt, () => CanSelectOdt);
         DownloadM365Command = new AsyncRelayCommand(DownloadM365Async, () => CanDownloadM365);
         ApplyM365Command = new AsyncRelayCommand(ApplyM365Async, () => CanApplyM365);
     }
@@ -934,8 +934,8 @@ public sealed class UpdatesViewModel : SectionViewModel
     private void InitializeMicrosoftSoftwareCommands()
     {
         ScanMicrosoftSoftwareCommand = new AsyncRelayCommand(ScanMicrosoftSoftwareAsync, () => CanScanMicrosoftSoftware);
-        SelectMicrosoftSoftwareCommand = new RelayCommand(SelectMicrosoftSoftware, () => CanSelectMicrosoftSoftware);
-        ClearMicrosoftSoftwareCommand = new RelayCommand(ClearMicrosoftSoftware, () => CanClearMicrosoftSoftware);
+        SelectMicrosoftSoftwareCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(SelectMicrosoftSoftware, () => CanSelectMicrosoftSoftware);
+        ClearMicrosoftSoftwareCommand = new CommunityToolkit.Mvvm.Input.RelayCommand(ClearMicrosoftSoftware, () => CanClearMicrosoftSoftware);
         InstallMicrosoftSoftwareCommand = new AsyncRelayCommand(InstallMicrosoftSoftwareAsync, () => CanInstallMicrosoftSoftware);
     }
 

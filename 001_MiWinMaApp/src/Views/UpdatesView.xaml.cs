@@ -1,0 +1,9 @@
+namespace MiWinMa.App.Views;
+
+public partial class UpdatesView : System.Windows.Controls.UserControl
+{
+    public UpdatesView()
+    {
+        InitializeComponent();
+    }
+}
