@@ -30,7 +30,9 @@ public sealed class OfflineUpdateTests : IDisposable
 
         Touch("Microsoft365/Office/Data/16.0.17328.20184/stream.x64.x-none.dat", "Microsoft365/Office/Data/v64_16.0.17328.20184.cab",
             // A newer version whose download did not finish: its version cab is missing.
-            "Microsoft365/Office/Data/16.0.17425.20000/stream.x64.x-none.dat");
+            "Microsoft365/Office/Data/16.0.17425.20000/stream.x64.x-none.dat",
+            // A newer version with its cab but only a language stream, no neutral one.
+            "Microsoft365/Office/Data/16.0.17500.20000/stream.x64.de-de.dat", "Microsoft365/Office/Data/v64_16.0.17500.20000.cab");
 
         var package = Microsoft365UpdateService.InspectPackage(_folder);
         Assert.True(package.IsReady);
@@ -43,7 +45,9 @@ public sealed class OfflineUpdateTests : IDisposable
     {
         Assert.Equal(InstallOutcome.Success, OfflinePackageInstaller.Classify(0));
         Assert.Equal(InstallOutcome.Restart, OfflinePackageInstaller.Classify(3010));
+        Assert.Equal(InstallOutcome.Restart, OfflinePackageInstaller.Classify(1641));
         Assert.Equal(InstallOutcome.NeedsUser, OfflinePackageInstaller.Classify(1639));
+        Assert.Equal(InstallOutcome.NeedsUser, OfflinePackageInstaller.Classify(87));
         Assert.Equal(InstallOutcome.Failed, OfflinePackageInstaller.Classify(1603));
     }
 
