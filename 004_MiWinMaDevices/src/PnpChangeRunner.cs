@@ -19,12 +19,13 @@ internal sealed class PnpChangeRunner(ITransactionService transactions, AppPaths
 
     /// <summary>
     /// pnputil answers 3010 (ERROR_SUCCESS_REBOOT_REQUIRED) or prints a reboot notice when Windows
-    /// can finish the change only after a restart.
+    /// can finish the change only after a restart. A failed run's text does not count: its usage
+    /// text lists /reboot.
     /// </summary>
     internal static bool NeedsRestart(ProcessRunResult result) =>
         result.ExitCode == 3010
-        || result.Output.Contains("reboot", StringComparison.OrdinalIgnoreCase)
-        || result.Output.Contains("neustart", StringComparison.OrdinalIgnoreCase);
+        || result.ExitCode == 0 && (result.Output.Contains("reboot", StringComparison.OrdinalIgnoreCase)
+            || result.Output.Contains("neustart", StringComparison.OrdinalIgnoreCase));
 
     /// <param name="snapshot">The state before the change; null for a restart or a scan, which then
     /// run without snapshot and transaction.</param>

@@ -94,6 +94,7 @@ public sealed class PnpDeviceServicesTests
         Assert.True(PnpChangeRunner.NeedsRestart(new ProcessRunResult(3010, string.Empty, string.Empty)));
         Assert.True(PnpChangeRunner.NeedsRestart(new ProcessRunResult(0, "Ein Systemneustart ist erforderlich, um den Vorgang abzuschließen.", string.Empty)));
         Assert.False(PnpChangeRunner.NeedsRestart(new ProcessRunResult(0, "Device removed successfully.", string.Empty)));
+        Assert.False(PnpChangeRunner.NeedsRestart(new ProcessRunResult(87, "/reboot - reboot system if needed to complete the operation.", string.Empty)));
     }
 
     [Fact]
