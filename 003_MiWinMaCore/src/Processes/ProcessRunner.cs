@@ -33,7 +33,7 @@ public static class ProcessRunner
     /// <summary>
     /// Windows' console tools (pnputil, netsh, dism, ipconfig, sc …) write in the OEM code page.
     /// </summary>
-    public static Encoding OemEncoding
+    private static Encoding OemEncoding
     {
         get
         {
@@ -123,7 +123,7 @@ public static class ProcessRunner
         return ParseJsonItems(result.StdOut);
     }
 
-    public static IReadOnlyList<JsonElement> ParseJsonItems(string json)
+    internal static IReadOnlyList<JsonElement> ParseJsonItems(string json)
     {
         json = json.Trim();
         if (json.Length == 0 || json == "null") return [];
