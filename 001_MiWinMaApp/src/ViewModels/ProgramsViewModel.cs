@@ -901,6 +901,14 @@ public sealed class ProgramsViewModel : SectionViewModel
 
     private void NotifyCommandState()
     {
+        // Upgrade needs at least one ticked row, and no operation may be running.
+        CanUpgradeSelected = !IsBusy && Updates.Any(x => x.IsSelected);
+        // Offline download needs three things together: no running operation, a selected package
+        // that reports offline support, and a non-blank target folder.
+        CanDownloadOffline = !IsBusy
+                             && SelectedSearchPackage is { SupportsOfflineDownload: true }
+                             && !string.IsNullOrWhiteSpace(OfflineFolder);
+
         ScanUpdatesCommand.NotifyCanExecuteChanged();
         RefreshSourcesCommand.NotifyCanExecuteChanged();
         SelectUpdatesCommand.NotifyCanExecuteChanged();
@@ -909,21 +917,10 @@ public sealed class ProgramsViewModel : SectionViewModel
         SearchCommand.NotifyCanExecuteChanged();
         InstallSelectedCommand.NotifyCanExecuteChanged();
         InstallCatalogSelectedCommand.NotifyCanExecuteChanged();
-        // Command notifications go out first, then the two cached flags are recomputed. Upgrade
-        // and offline download read those flags in their CanExecute, so they pick up the new
-        // values on the next notification.
         SelectVisibleCatalogCommand.NotifyCanExecuteChanged();
         ClearCatalogSelectionCommand.NotifyCanExecuteChanged();
         SelectOfflineFolderCommand.NotifyCanExecuteChanged();
         DownloadOfflineCommand.NotifyCanExecuteChanged();
-
-        // Upgrade needs at least one ticked row, and no operation may be running.
-        CanUpgradeSelected = !IsBusy && Updates.Any(x => x.IsSelected);
-        // Offline download needs three things together: no running operation, a selected package
-        // that reports offline support, and a non-blank target folder.
-        CanDownloadOffline = !IsBusy
-                             && SelectedSearchPackage is { SupportsOfflineDownload: true }
-                             && !string.IsNullOrWhiteSpace(OfflineFolder);
     }
 
     /// <summary>

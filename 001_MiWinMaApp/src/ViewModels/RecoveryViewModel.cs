@@ -308,9 +308,10 @@ public sealed class RecoveryViewModel : SectionViewModel
                 ? Transactions.FirstOrDefault()
                 : Transactions.FirstOrDefault(x => x.Id == selectedTransactionId) ?? Transactions.FirstOrDefault();
 
-            // A transaction counts as open unless it is Confirmed, RolledBack or Failed. Any new
-            // status value is therefore counted as pending until it is added to this list.
-            var pending = Transactions.Count(x => x.Status is not (Core.Transactions.TransactionStatus.Confirmed
+            // A transaction counts as open unless it is Completed, Confirmed, RolledBack or Failed.
+            // Any new status value is therefore counted as pending until it is added to this list.
+            var pending = Transactions.Count(x => x.Status is not (Core.Transactions.TransactionStatus.Completed
+                or Core.Transactions.TransactionStatus.Confirmed
                 or Core.Transactions.TransactionStatus.RolledBack
                 or Core.Transactions.TransactionStatus.Failed));
             TransactionSummaryText = $"{Transactions.Count} Transaktion(en) · {pending} offen bzw. zu prüfen.";

@@ -610,6 +610,7 @@ public sealed class UpdatesViewModel : SectionViewModel
 
     private void OnSharedPackageFolderChanged()
     {
+        MicrosoftSoftwareUpdates.Clear();
         MicrosoftSoftwareSummaryText = string.IsNullOrWhiteSpace(PackageFolder)
             ? "Noch kein gemeinsamer Arbeitsordner gewählt."
             : "Gemeinsamer Arbeitsordner: " + PackageFolder;
