@@ -5,6 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using MiWinMa.Core.Logging;
 using MiWinMa.Core.Paths;
@@ -1424,16 +1425,14 @@ public sealed class RegistryCleanupService : IRegistryCleanupService
             return closingQuote > 1 ? trimmed[1..closingQuote] : null;
         }
 
-        // Unquoted commands are cut after the first .exe, .com, .cmd or .bat, so paths with spaces
+        // Unquoted commands are cut after the first .exe, .com, .cmd or .bat that ends the path
+        // (end of text, whitespace or a quote follows), so paths with spaces and dotted folders
         // work: "C:\My App\a.exe /s" gives "C:\My App\a.exe".
-        foreach (var extension in new[] { ".exe", ".com", ".cmd", ".bat" })
-        {
-            var index = trimmed.IndexOf(extension, StringComparison.OrdinalIgnoreCase);
+        var match = Regex.Match(trimmed, @"\.(exe|com|cmd|bat)(?=$|[\s""])", RegexOptions.IgnoreCase);
 
-            if (index >= 0)
-            {
-                return trimmed[..(index + extension.Length)];
-            }
+        if (match.Success)
+        {
+            return trimmed[..(match.Index + match.Length)];
         }
 
         // Without a known extension the text up to the first space is used.
@@ -1453,11 +1452,10 @@ public sealed class RegistryCleanupService : IRegistryCleanupService
             return closingQuote > 1 ? trimmed[1..closingQuote] : null;
         }
 
-        foreach (var extension in new[] { ".exe", ".com", ".cmd", ".bat", ".dll", ".ico", ".cpl", ".scr", ".ocx" })
-        {
-            var index = trimmed.IndexOf(extension, StringComparison.OrdinalIgnoreCase);
-            if (index >= 0) return trimmed[..(index + extension.Length)];
-        }
+        // A known extension counts only where the path ends after it: end of text, whitespace, a
+        // quote or a comma, as in "shell32.dll,-21".
+        var match = Regex.Match(trimmed, @"\.(exe|com|cmd|bat|dll|ico|cpl|scr|ocx)(?=$|[\s"",])", RegexOptions.IgnoreCase);
+        if (match.Success) return trimmed[..(match.Index + match.Length)];
 
         // Without a known extension only fully qualified text is taken, and a trailing comma is
         // removed.

@@ -704,7 +704,10 @@ public sealed partial class WindowsRepairService : IWindowsRepairService
                     continue;
                 }
 
+                // The image's properties stand from "Details for image" on: DISM's banner above it
+                // carries the tool's own version.
                 var detailOutput = CleanOutput(detailResult);
+                detailOutput = detailOutput[Math.Max(0, detailOutput.IndexOf("Details for image", StringComparison.OrdinalIgnoreCase))..];
                 var name = ParseDismProperty(detailOutput, "Name") ?? entry.Name;
                 var description = ParseDismProperty(detailOutput, "Description", "Beschreibung");
                 var edition = ParseDismProperty(detailOutput, "Edition");

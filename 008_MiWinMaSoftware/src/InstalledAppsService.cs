@@ -5,6 +5,7 @@ using System.IO;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Microsoft.Win32;
 using MiWinMa.Core.Logging;
 using MiWinMa.Core.Paths;
@@ -810,20 +811,10 @@ public sealed class InstalledAppsService : IInstalledAppsService
         }
         else
         {
-            var knownExtensions = new[] { ".exe", ".com", ".cmd", ".bat" };
-            var executableEndIndex = -1;
-            foreach (var extension in knownExtensions)
-            {
-                var index = trimmed.IndexOf(extension, StringComparison.OrdinalIgnoreCase);
-                if (index >= 0)
-                {
-                    var end = index + extension.Length;
-                    if (executableEndIndex < 0 || end < executableEndIndex)
-                    {
-                        executableEndIndex = end;
-                    }
-                }
-            }
+            // A known extension counts only where the path ends after it (end of text, whitespace
+            // or a quote), so a dotted folder such as "Contoso.Common" is not cut.
+            var match = Regex.Match(trimmed, @"\.(exe|com|cmd|bat)(?=$|[\s""])", RegexOptions.IgnoreCase);
+            var executableEndIndex = match.Success ? match.Index + match.Length : -1;
 
             if (executableEndIndex > 0)
             {

@@ -8,6 +8,7 @@ public sealed class UninstallCommandTests
     [InlineData("MsiExec.exe /I{11111111-2222-3333-4444-555555555555}", "MsiExec.exe", "/X{11111111-2222-3333-4444-555555555555}")]
     [InlineData("\"C:\\Program Files\\Tool\\uninst.exe\" /S /LANG=de", "C:\\Program Files\\Tool\\uninst.exe", "/S /LANG=de")]
     [InlineData("C:\\Program Files\\Tool\\unins000.exe /SILENT", "C:\\Program Files\\Tool\\unins000.exe", "/SILENT")]
+    [InlineData("C:\\Program Files\\Contoso.Common\\bin\\uninstall.exe /quiet", "C:\\Program Files\\Contoso.Common\\bin\\uninstall.exe", "/quiet")]
     public void RegisteredCommandSplitsIntoProgramAndUninstallArguments(string command, string executable, string arguments)
     {
         Assert.True(InstalledAppsService.TrySplitRegisteredCommand(command, out var exe, out var args, out _));
