@@ -19,7 +19,7 @@ public sealed class MicrosoftSoftwareUpdateService : IMicrosoftSoftwareUpdateSer
     public MicrosoftSoftwareUpdateService(IAppLogger logger, IPrivilegeService privileges, ITransactionService transactions, AppPaths paths)
     {
         _privileges = privileges;
-        _installer = new OfflinePackageInstaller(paths, logger, transactions);
+        _installer = new OfflinePackageInstaller(paths, logger, transactions, expandCabPatches: true);
     }
 
     public Task<OfflineUpdateScanResult<MicrosoftSoftwareUpdateItem>> ScanOfflineAsync(string folder, IProgress<OfflineUpdateProgress>? progress = null, CancellationToken cancellationToken = default) =>

@@ -19,19 +19,22 @@ internal enum InstallOutcome
 
 /// <summary>
 /// Installs local update packages one by one, each by its type, after a JSON snapshot of the batch
-/// and under one transaction. Shared by the Windows and the Microsoft software updates.
+/// and under one transaction. Shared by the Windows and the Microsoft software updates; only the
+/// latter expands a .cab that holds .msp patches instead of handing it to DISM.
 /// </summary>
 internal sealed class OfflinePackageInstaller
 {
     private readonly string _backupFolder;
     private readonly IAppLogger _logger;
     private readonly ITransactionService _transactions;
+    private readonly bool _expandCabPatches;
 
-    public OfflinePackageInstaller(AppPaths paths, IAppLogger logger, ITransactionService transactions)
+    public OfflinePackageInstaller(AppPaths paths, IAppLogger logger, ITransactionService transactions, bool expandCabPatches = false)
     {
         _backupFolder = Path.Combine(paths.Backups, "Updates");
         _logger = logger;
         _transactions = transactions;
+        _expandCabPatches = expandCabPatches;
     }
 
     public async Task<MicrosoftSoftwareInstallResult> InstallAsync(
@@ -68,7 +71,10 @@ internal sealed class OfflinePackageInstaller
             try
             {
                 var (file, arguments) = Command(path);
-                var exitCode = (await ProcessRunner.RunAsync(file, arguments, cancellationToken: cancellationToken)).ExitCode;
+                var patchExitCode = _expandCabPatches && Path.GetExtension(path).Equals(".cab", StringComparison.OrdinalIgnoreCase)
+                    ? await InstallCabPatchesAsync(path, cancellationToken)
+                    : null;
+                var exitCode = patchExitCode ?? (await ProcessRunner.RunAsync(file, arguments, cancellationToken: cancellationToken)).ExitCode;
                 var outcome = Classify(exitCode);
                 if (outcome == InstallOutcome.NeedsUser && file == path)
                 {
@@ -115,6 +121,34 @@ internal sealed class OfflinePackageInstaller
         ".exe" => (path, ["/quiet", "/norestart"]),
         _ => ("dism.exe", ["/Online", "/Add-Package", "/PackagePath:" + path, "/NoRestart"])
     };
+
+    /// <summary>
+    /// Office and other MSI-based product updates come as a .cab of .msp patches, which DISM cannot
+    /// install: expand.exe unpacks the patches into a folder of their own and each runs with
+    /// msiexec /p. Returns the package's exit code, or null when the cab holds no .msp.
+    /// </summary>
+    private static async Task<int?> InstallCabPatchesAsync(string cab, CancellationToken cancellationToken)
+    {
+        var folder = Directory.CreateTempSubdirectory("miwinma-cab-").FullName;
+        try
+        {
+            await ProcessRunner.RunAsync("expand.exe", [cab, "-F:*.msp", folder], cancellationToken: cancellationToken);
+            var exitCodes = new List<int>();
+            foreach (var patch in Directory.GetFiles(folder, "*.msp", SearchOption.AllDirectories))
+                exitCodes.Add((await ProcessRunner.RunAsync("msiexec.exe", ["/p", patch, "/qn", "/norestart"], cancellationToken: cancellationToken)).ExitCode);
+            return exitCodes.Count == 0 ? null : PackageExitCode(exitCodes);
+        }
+        finally
+        {
+            Directory.Delete(folder, true);
+        }
+    }
+
+    /// <summary>
+    /// The exit code that stands for a package of several patches: the worst outcome wins, in the
+    /// order success, restart, needs the user, failed.
+    /// </summary>
+    internal static int PackageExitCode(IEnumerable<int> exitCodes) => exitCodes.MaxBy(Classify);
 
     /// <summary>
     /// Exit codes of DISM, msiexec and Microsoft's EXE installers: 3010 and 1641 mean installed

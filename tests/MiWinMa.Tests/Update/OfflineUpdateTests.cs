@@ -49,6 +49,9 @@ public sealed class OfflineUpdateTests : IDisposable
         Assert.Equal(InstallOutcome.NeedsUser, OfflinePackageInstaller.Classify(1639));
         Assert.Equal(InstallOutcome.NeedsUser, OfflinePackageInstaller.Classify(87));
         Assert.Equal(InstallOutcome.Failed, OfflinePackageInstaller.Classify(1603));
+        // A cab's patches count once: a failed patch outweighs a restart, a restart a success.
+        Assert.Equal(1603, OfflinePackageInstaller.PackageExitCode([0, 1603, 3010]));
+        Assert.Equal(3010, OfflinePackageInstaller.PackageExitCode([0, 3010, 0]));
     }
 
     private void Touch(params string[] names)
