@@ -610,13 +610,16 @@ public sealed class RecoveryViewModel : SectionViewModel
             StatusText = BuildResultText(result);
             ShowResult(result, "MiWinMa – Transaktion bestätigen");
         }
+        catch (Exception ex)
+        {
+            StatusText = ex.Message;
+            MessageBox.Show(ex.Message, "MiWinMa – Transaktion bestätigen", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
         finally
         {
             IsBusy = false;
         }
 
-        // There is no catch here. An exception from ConfirmTransactionAsync propagates to the
-        // command after IsBusy is reset, and the refresh is skipped.
         await RefreshAsync();
     }
 
@@ -641,11 +644,14 @@ public sealed class RecoveryViewModel : SectionViewModel
         IsBusy = true;
         try
         {
-            // There is no catch here. A failure propagates after IsBusy is reset, and the refresh
-            // below does not run.
             var result = await _recovery.RequestRollbackAsync(SelectedTransaction.Id, "Rollback vom Benutzer in Backup & Recovery angefordert.");
             StatusText = BuildResultText(result);
             ShowResult(result, "MiWinMa – Rollback");
+        }
+        catch (Exception ex)
+        {
+            StatusText = ex.Message;
+            MessageBox.Show(ex.Message, "MiWinMa – Rollback", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {

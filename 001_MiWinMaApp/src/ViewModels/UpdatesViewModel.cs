@@ -456,7 +456,7 @@ public sealed class UpdatesViewModel : SectionViewModel
             IsProgressIndeterminate = false;
             // RequiresRestart counts as a good outcome. The message box shows information for it
             // and Success, a warning for Skipped and an error for every other state.
-            PhaseText = result.State == OperationState.RequiresRestart ? "Neustart erforderlich" : "Fertig";
+            PhaseText = result.State == OperationState.RequiresRestart ? "Neustart erforderlich" : result.State == OperationState.Failed ? "Fehler" : "Fertig";
             StatusText = result.Message;
 
             var icon = result.State is OperationState.Success or OperationState.RequiresRestart
@@ -843,10 +843,16 @@ public sealed class UpdatesViewModel : SectionViewModel
                 MessageBoxButton.OK,
                 result.IsSuccess ? MessageBoxImage.Information : MessageBoxImage.Warning);
             // AnalyzeM365Async sets IsBusy itself and clears it in its own finally, so the state
-            // is refreshed from the service after the update. There is no catch here, so an
-            // exception from ApplyOfflineUpdateAsync or the analysis reaches the AsyncRelayCommand
-            // instead of a message box.
+            // is refreshed from the service after the update.
             await AnalyzeM365Async();
+        }
+        catch (Exception exception)
+        {
+            _logger.Error("Microsoft-365-Offlineupdate fehlgeschlagen.", exception, "UI");
+            M365ProgressIndeterminate = false;
+            M365PhaseText = "Fehler";
+            M365StatusText = exception.Message;
+            _ = System.Windows.MessageBox.Show(exception.Message, "MiWinMa – Microsoft 365", MessageBoxButton.OK, MessageBoxImage.Error);
         }
         finally
         {
