@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
@@ -167,7 +168,7 @@ public sealed partial class WindowsRepairService
             var support = GetWindowsSupportInfo(releaseBasis, current.EditionId, release);
             var sourceMatches = editionMatches && architectureMatches && languageMatches;
             var allowAutomatic = sourceMatches && canContinue &&
-                                 mode != WindowsInPlaceMode.Downgrade;
+                                 mode != WindowsInPlaceMode.Downgrade && mode != WindowsInPlaceMode.Unknown;
             // Even when everything else passes, the automatic path is refused for a target build
             // of 28000 when the system is on any other build.
             var canStartAutomaticRepair = allowAutomatic && !IsBlockedExistingDeviceUpgrade(current.Build, release);
@@ -948,7 +949,7 @@ public sealed partial class WindowsRepairService
 
         return currentEdition.ToLowerInvariant() switch
         {
-            "professional" => name.Contains(" pro") && !name.Contains("education") && !name.Contains("workstation"),
+            "professional" => name.Contains(" pro") && !name.Contains(" pro n") && !name.Contains("education") && !name.Contains("workstation"),
             "professionaln" => name.Contains(" pro n"),
             "core" => name.Contains(" home") && !name.Contains("single language"),
             "coresinglelanguage" => name.Contains("single language"),
@@ -1046,7 +1047,7 @@ public sealed partial class WindowsRepairService
             version?.GetValue("ProductName")?.ToString() ?? "Windows",
             build);
         var edition = version?.GetValue("EditionID")?.ToString() ?? string.Empty;
-        var architecture = Environment.Is64BitOperatingSystem ? "x64" : "x86";
+        var architecture = RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant();
         // The language used for matching is the installed UI culture, not the current user's
         // culture.
         var language = CultureInfo.InstalledUICulture.Name;

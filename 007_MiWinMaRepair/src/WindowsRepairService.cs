@@ -1256,7 +1256,7 @@ public sealed partial class WindowsRepairService : IWindowsRepairService
             Build = build,
             Revision = version?.GetValue("UBR")?.ToString(),
             EditionId = version?.GetValue("EditionID")?.ToString(),
-            Architecture = Environment.Is64BitOperatingSystem ? "x64" : "x86"
+            Architecture = RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant()
         };
     }
 
@@ -1343,9 +1343,12 @@ public sealed partial class WindowsRepairService : IWindowsRepairService
         // The code-page provider has to be registered before the OEM code page can be resolved on
         // .NET. Registering it again on every call is harmless.
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        // Console tools such as DISM and SFC write in the OEM code page. Decoding with it keeps
-        // umlauts intact for the phrase matching.
-        var outputEncoding = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
+        // Console tools such as DISM write in the OEM code page; SFC writes UTF-16 when its output
+        // is redirected. Decoding with the matching encoding keeps umlauts intact for the phrase
+        // matching.
+        var outputEncoding = string.Equals(Path.GetFileName(fileName), "sfc.exe", StringComparison.OrdinalIgnoreCase)
+            ? Encoding.Unicode
+            : Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.OEMCodePage);
 
         var psi = new ProcessStartInfo
         {
@@ -2170,9 +2173,10 @@ public sealed partial class WindowsRepairService : IWindowsRepairService
         {
             using var setup = Registry.LocalMachine.OpenSubKey(@"SYSTEM\Setup");
             if (setup is null) return null;
-            // "Source OS" subkeys are scanned in descending name order, and the first one whose
-            // build differs from the current build is taken.
-            foreach (var name in setup.GetSubKeyNames().Where(name => name.StartsWith("Source OS", StringComparison.OrdinalIgnoreCase)).OrderByDescending(name => name, StringComparer.OrdinalIgnoreCase))
+            // "Source OS" subkeys are scanned newest first by the date in their name, for example
+            // "Source OS (Updated on 5/16/2023 09:13:27)", and the first one whose build differs
+            // from the current build is taken.
+            foreach (var name in setup.GetSubKeyNames().Where(name => name.StartsWith("Source OS", StringComparison.OrdinalIgnoreCase)).OrderByDescending(name => DateTime.TryParse(name.Split(" on ").Last().TrimEnd(')'), CultureInfo.InvariantCulture, DateTimeStyles.None, out var updated) ? updated : DateTime.MinValue))
             {
                 using var key = setup.OpenSubKey(name);
                 var build = key?.GetValue("CurrentBuild")?.ToString() ?? key?.GetValue("CurrentBuildNumber")?.ToString();
