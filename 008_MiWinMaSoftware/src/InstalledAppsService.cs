@@ -143,8 +143,8 @@ public sealed class InstalledAppsService : IInstalledAppsService
             var (windowsApps, appxError) = await ReadWindowsAppsAsync(cancellationToken).ConfigureAwait(false);
             apps.AddRange(windowsApps);
 
-            // Duplicate ids across hives keep the first entry read: HKLM64, then HKLM32, HKCU64,
-            // HKCU32, then AppX. Ids compare case-insensitively.
+            // Duplicate ids across hives keep the first entry read: HKLM64, then HKLM32, HKCU (both
+            // views read the same key), then AppX. Ids compare case-insensitively.
             var distinct = apps
                 .GroupBy(x => x.Id, StringComparer.OrdinalIgnoreCase)
                 .Select(x => x.First())
@@ -292,11 +292,15 @@ public sealed class InstalledAppsService : IInstalledAppsService
 
         // Apps are removed one by one. Cancellation is honoured only between apps, because the
         // removal helpers run with CancellationToken.None, so an uninstaller that has started is
-        // never killed midway.
+        // never killed midway. A cancel ends the batch, closes the transaction below with what
+        // was done so far and is then rethrown.
         for (var index = 0; index < selected.Count; index++)
         {
             var app = selected[index];
-            cancellationToken.ThrowIfCancellationRequested();
+            if (cancellationToken.IsCancellationRequested)
+            {
+                break;
+            }
             progress?.Report(new AppRemovalProgress(index, selected.Count, app.Name, "Deinstallation läuft"));
 
             // Each app has its own catch, so one failing uninstaller never stops the rest of the
@@ -354,6 +358,8 @@ public sealed class InstalledAppsService : IInstalledAppsService
                 .ConfigureAwait(false);
         }
 
+        cancellationToken.ThrowIfCancellationRequested();
+
         // At most 12 errors are listed. Example: 15 errors show 12 lines followed by "... und 3
         // weitere.". The snapshot path is shown only when there were no errors.
         var details = errors.Count == 0
@@ -395,8 +401,8 @@ public sealed class InstalledAppsService : IInstalledAppsService
         // are read because 32-bit installers register under the 32-bit view.
         ReadDesktopHive(result, RegistryHive.LocalMachine, RegistryView.Registry64, "HKLM64", true, cancellationToken);
         ReadDesktopHive(result, RegistryHive.LocalMachine, RegistryView.Registry32, "HKLM32", true, cancellationToken);
-        ReadDesktopHive(result, RegistryHive.CurrentUser, RegistryView.Registry64, "HKCU64", false, cancellationToken);
-        ReadDesktopHive(result, RegistryHive.CurrentUser, RegistryView.Registry32, "HKCU32", false, cancellationToken);
+        ReadDesktopHive(result, RegistryHive.CurrentUser, RegistryView.Registry64, "HKCU", false, cancellationToken);
+        ReadDesktopHive(result, RegistryHive.CurrentUser, RegistryView.Registry32, "HKCU", false, cancellationToken);
 
         return result;
     }
@@ -926,7 +932,24 @@ public sealed class InstalledAppsService : IInstalledAppsService
         using var process = Process.Start(psi) ?? throw new InvalidOperationException("PowerShell konnte nicht gestartet werden.");
         var stdoutTask = process.StandardOutput.ReadToEndAsync();
         var stderrTask = process.StandardError.ReadToEndAsync();
-        await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            // A cancelled wait ends the shell too, so its output readers finish.
+            try
+            {
+                process.Kill(entireProcessTree: true);
+            }
+            catch
+            {
+                // Best Effort.
+            }
+
+            throw;
+        }
 
         return new ProcessCapture(process.ExitCode, await stdoutTask.ConfigureAwait(false), await stderrTask.ConfigureAwait(false));
     }
