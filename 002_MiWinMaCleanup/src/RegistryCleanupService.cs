@@ -166,7 +166,9 @@ public sealed class RegistryCleanupService : IRegistryCleanupService
 
         try
         {
-            foreach (var target in EnumerateTargets())
+            // Both views show the same HKCU keys, so HKCU is analysed in the 64-bit view only and an
+            // orphan there is listed once.
+            foreach (var target in EnumerateTargets().Where(static x => x.Hive != RegistryHive.CurrentUser || x.View == RegistryView.Registry64))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 ScanStartup(target.Hive, target.View, target.Text, result, cancellationToken);
@@ -179,7 +181,7 @@ public sealed class RegistryCleanupService : IRegistryCleanupService
                 ScanApplicationRegistrations(target.Hive, target.View, target.Text, result, cancellationToken);
 
                 // MuiCache lives under HKCU Classes and is scanned only once, in the 64-bit HKCU
-                // pass, so the 32-bit pass does not report the same values a second time.
+                // pass.
                 if (target.Hive == RegistryHive.CurrentUser && target.View == RegistryView.Registry64)
                 {
                     ScanMuiCache(target.Hive, target.View, target.Text, result, cancellationToken);
@@ -1518,7 +1520,7 @@ public sealed class RegistryCleanupService : IRegistryCleanupService
 
     /// <summary>
     /// HKCU and HKLM are both read in the 64- and 32-bit views; on a 64-bit system the 32-bit view
-    /// shows the redirected keys.
+    /// shows the redirected HKLM keys, while HKCU's keys are the same in both views.
     /// </summary>
     private static IEnumerable<(RegistryHive Hive, RegistryView View, string Text)> EnumerateTargets()
     {
