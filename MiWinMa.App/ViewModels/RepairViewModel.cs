@@ -2007,12 +2007,12 @@ public sealed class RepairViewModel : SectionViewModel
     /// </summary>
     private void AppendWindowsOutput(string line)
     {
-        var builder = WindowsOutputText + line.TrimEnd() + Environment.NewLine;
+        var output = WindowsOutputText + line.TrimEnd() + Environment.NewLine;
 
-        if (builder.Length > 40000)
-            builder = builder[^40000..];
+        if (output.Length > 40000)
+            output = output[^40000..];
 
-        WindowsOutputText = builder;
+        WindowsOutputText = output;
     }
 
     private static string BuildHealthOutput(WindowsHealthReport report)
@@ -2284,12 +2284,12 @@ public sealed class RepairViewModel : SectionViewModel
     /// </summary>
     private void AppendWindowsUpdateOutput(string line)
     {
-        var builder = WindowsUpdateOutputText + line.TrimEnd() + Environment.NewLine;
+        var output = WindowsUpdateOutputText + line.TrimEnd() + Environment.NewLine;
 
-        if (builder.Length > 30000)
-            builder = builder[^30000..];
+        if (output.Length > 30000)
+            output = output[^30000..];
 
-        WindowsUpdateOutputText = builder;
+        WindowsUpdateOutputText = output;
     }
 
     private async Task RefreshWindowsUpdateDiagnosisAfterRepairAsync()
