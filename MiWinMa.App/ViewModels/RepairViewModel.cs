@@ -26,7 +26,7 @@ public sealed class RepairViewModel : SectionViewModel
     private bool _canRebuildSelectedUsbHub;
     private bool _canResetSelectedUsbController;
     private UsbPhysicalDeviceGroup? _selectedUsbGroup;
-    private readonly List<MiWinMa.Devices.UsbDeviceInfo> _allUsbDevices = new();
+    private readonly List<UsbDeviceInfo> _allUsbDevices = new();
     private readonly List<UsbPhysicalDeviceGroup> _allUsbGroups = new();
     private string _usbSearchText = string.Empty;
     private string _usbStatusText = "Noch nicht analysiert.";
@@ -889,7 +889,7 @@ public sealed class RepairViewModel : SectionViewModel
     /// cycles in cached parent links), or on a parent missing from the cache. It returns null when
     /// no member reaches a present controller, and that null locks stage 3.
     /// </summary>
-    private MiWinMa.Devices.UsbDeviceInfo? ResolvePresentControllerFromCache(UsbPhysicalDeviceGroup selected)
+    private UsbDeviceInfo? ResolvePresentControllerFromCache(UsbPhysicalDeviceGroup selected)
     {
         // Try every function, not only a PrimaryDevice heuristic. The live PnP
         // tree can report a hub first and still have its USB controller above it.
@@ -929,7 +929,7 @@ public sealed class RepairViewModel : SectionViewModel
     /// at or above the host controller as the hub to rebuild. A hub that is not present is skipped
     /// and the climb continues past it.
     /// </summary>
-    private MiWinMa.Devices.UsbDeviceInfo? ResolvePresentHubFromCache(MiWinMa.Devices.UsbDeviceInfo selected)
+    private UsbDeviceInfo? ResolvePresentHubFromCache(UsbDeviceInfo selected)
     {
         if (selected.IsPresent && selected.Kind == UsbDeviceKind.Hub)
             return selected;
@@ -965,9 +965,9 @@ public sealed class RepairViewModel : SectionViewModel
     /// not included. The seen set both skips duplicates and ends cycles. Each level rescans the
     /// whole cache, so the cost is roughly the number of descendants times the cache size.
     /// </summary>
-    private List<MiWinMa.Devices.UsbDeviceInfo> GetCachedDescendants(string parentInstanceId)
+    private List<UsbDeviceInfo> GetCachedDescendants(string parentInstanceId)
     {
-        var result = new List<MiWinMa.Devices.UsbDeviceInfo>();
+        var result = new List<UsbDeviceInfo>();
         var queue = new Queue<string>();
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
@@ -1002,7 +1002,7 @@ public sealed class RepairViewModel : SectionViewModel
     /// does not contain "Microsoft". An empty provider counts as unprotected, and a device that is
     /// not present never blocks.
     /// </summary>
-    private static bool IsSensitivePresentHubDescendantForUi(MiWinMa.Devices.UsbDeviceInfo device)
+    private static bool IsSensitivePresentHubDescendantForUi(UsbDeviceInfo device)
     {
         if (!device.IsPresent)
             return false;
