@@ -307,8 +307,7 @@ public sealed class ProgramsViewModel : SectionViewModel
 
         try
         {
-            var progress = CreateProgress();
-            var result = await _softwareService.ScanUpdatesAsync(progress);
+            var result = await _softwareService.ScanUpdatesAsync(CreateProgress());
             WingetStatusText = result.WingetAvailable ? "WinGet " + result.WingetVersion + " · bereit" : "WinGet nicht verfügbar";
 
             if (!result.Success)
@@ -618,8 +617,7 @@ public sealed class ProgramsViewModel : SectionViewModel
                 // Overall progress comes from the item position, because InstallAsync gets no
                 // progress reporter here. With 3 items the bar shows 0, 33.3 and 66.7 before each
                 // item and 100 after the last one.
-                var totalProgress = index * 100d / selected.Length;
-                ProgressValue = totalProgress;
+                ProgressValue = index * 100d / selected.Length;
                 StatusText = $"Bitte warten – {index + 1} von {selected.Length}: {item.Name} wird installiert...";
 
                 var package = new SoftwareSearchPackageInfo(item.Name, item.Id, "aktuell", "winget", item.Description);

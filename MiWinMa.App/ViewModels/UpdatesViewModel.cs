@@ -766,10 +766,9 @@ public sealed class UpdatesViewModel : SectionViewModel
 
         try
         {
-            IProgress<OfflineUpdateProgress> progress = CreateM365Progress();
             // ConfigureAwait(true) keeps the continuation on the UI thread, which the property
             // setters and the message box need.
-            OperationResult result = await _microsoft365UpdateService.DownloadOfflinePackageAsync(M365OdtPath, PackageFolder, _m365Installation, progress).ConfigureAwait(true);
+            OperationResult result = await _microsoft365UpdateService.DownloadOfflinePackageAsync(M365OdtPath, PackageFolder, _m365Installation, CreateM365Progress()).ConfigureAwait(true);
             M365ProgressIndeterminate = false;
             // On failure the bar is reset to 0 instead of keeping the last reported percentage.
             M365ProgressValue = result.IsSuccess ? 100 : 0;
