@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Input;
-using CommunityToolkit.Mvvm.ComponentModel;
 using MiWinMa.Core.Logging;
 using MiWinMa.Optimize;
 using System;

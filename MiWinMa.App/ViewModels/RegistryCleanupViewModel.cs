@@ -1,4 +1,3 @@
-using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using MiWinMa.Cleanup;
 using MiWinMa.Core.Logging;

@@ -1,4 +1,3 @@
-using CommunityToolkit.Mvvm.ComponentModel;
 using MiWinMa.Core.Security;
 using MiWinMa.Optimize;
 
