@@ -71,7 +71,7 @@ public partial class CleanupView : System.Windows.Controls.UserControl
         var selectedItems = softwareCleanup.Items
             .Where(x => x.IsSelected)
             .ToArray();
-        // Orange (Yellow risk) items are counted so the dialog can point out that they were chosen
+        // Orange-risk items are counted so the dialog can point out that they were chosen
         // on purpose.
         var cautiousItems = selectedItems.Count(x => x.Risk == RiskLevel.Orange);
 
