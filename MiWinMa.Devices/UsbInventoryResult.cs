@@ -1,8 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Json.Serialization;
-using Microsoft.Win32;
-
 namespace MiWinMa.Devices;
 
 public sealed record UsbInventoryResult(
