@@ -1,5 +1,3 @@
-using MiWinMa.Core.Results;
-
 namespace MiWinMa.Core.Modules;
 
 /// <summary>
