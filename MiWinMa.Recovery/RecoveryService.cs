@@ -1139,10 +1139,7 @@ public sealed class RecoveryService : IRecoveryService
         try
         {
             await process.WaitForExitAsync(cancellationToken);
-            var exitCode = process.ExitCode;
-            var out1 = await stdout;
-            var err1 = await stderr;
-            return new ProcessResult(exitCode, out1, err1);
+            return new ProcessResult(process.ExitCode, await stdout, await stderr);
         }
         catch (OperationCanceledException)
         {
