@@ -312,13 +312,13 @@ public sealed class RecoveryService : IRecoveryService
         if (preBackup.ExitCode != 0 || !Directory.EnumerateFiles(preRestoreDirectory, "*.inf", SearchOption.AllDirectories).Any())
             return OperationResult.Fail("Treiberwiederherstellung wurde nicht gestartet.", $"Das vorgeschaltete Backup der aktuellen Treiber ist fehlgeschlagen. Exitcode {preBackup.ExitCode}. {CleanOutput(preBackup)}");
 
-        MiWinMa.Core.Transactions.SystemTransaction transaction;
+        SystemTransaction transaction;
         try
         {
             // The transaction and its step are recorded before pnputil changes anything; if
             // recording fails the restore is not started.
             transaction = await _transactions.CreateAsync("Treiber aus MiWinMa-Sicherheitsbackup wiederherstellen", cancellationToken);
-            await _transactions.AddStepAsync(transaction.Id, new MiWinMa.Core.Transactions.TransactionStep
+            await _transactions.AddStepAsync(transaction.Id, new TransactionStep
             {
                 Module = "Recovery",
                 Action = "RestoreDrivers",
@@ -458,7 +458,7 @@ public sealed class RecoveryService : IRecoveryService
             try
             {
                 var json = await File.ReadAllTextAsync(file, cancellationToken);
-                var transaction = JsonSerializer.Deserialize<MiWinMa.Core.Transactions.SystemTransaction>(json, _jsonOptions);
+                var transaction = JsonSerializer.Deserialize<SystemTransaction>(json, _jsonOptions);
                 if (transaction is null) continue;
                 var lastStep = transaction.Steps.LastOrDefault();
                 // Automatic rollback is shown only when the last step stores a value that parses
@@ -476,12 +476,12 @@ public sealed class RecoveryService : IRecoveryService
                     lastStep?.Action ?? "-",
                     lastStep?.Risk.ToString() ?? "-",
                     transaction.LastMessage ?? string.Empty,
-                    transaction.Status == MiWinMa.Core.Transactions.TransactionStatus.AwaitingUserConfirmation && transaction.TechnicalBootCheckPassed,
-                    transaction.Status is MiWinMa.Core.Transactions.TransactionStatus.Prepared
-                        or MiWinMa.Core.Transactions.TransactionStatus.PendingReboot
-                        or MiWinMa.Core.Transactions.TransactionStatus.BootObserved
-                        or MiWinMa.Core.Transactions.TransactionStatus.AwaitingUserConfirmation
-                        or MiWinMa.Core.Transactions.TransactionStatus.Failed,
+                    transaction.Status == TransactionStatus.AwaitingUserConfirmation && transaction.TechnicalBootCheckPassed,
+                    transaction.Status is TransactionStatus.Prepared
+                        or TransactionStatus.PendingReboot
+                        or TransactionStatus.BootObserved
+                        or TransactionStatus.AwaitingUserConfirmation
+                        or TransactionStatus.Failed,
                     automaticRollback,
                     recoveryHint));
             }
@@ -933,19 +933,19 @@ public sealed class RecoveryService : IRecoveryService
         return root.TrimEnd('\\');
     }
 
-    private static string TransactionStatusText(MiWinMa.Core.Transactions.TransactionStatus status)
+    private static string TransactionStatusText(TransactionStatus status)
     {
         return status switch
         {
-            MiWinMa.Core.Transactions.TransactionStatus.Prepared => "Vorbereitet",
-            MiWinMa.Core.Transactions.TransactionStatus.Completed => "Abgeschlossen",
-            MiWinMa.Core.Transactions.TransactionStatus.PendingReboot => "Neustart ausstehend",
-            MiWinMa.Core.Transactions.TransactionStatus.BootObserved => "Start beobachtet – Prüfung offen",
-            MiWinMa.Core.Transactions.TransactionStatus.AwaitingUserConfirmation => "Technisch geprüft – Bestätigung offen",
-            MiWinMa.Core.Transactions.TransactionStatus.Confirmed => "Bestätigt",
-            MiWinMa.Core.Transactions.TransactionStatus.RollbackRequested => "Rollback angefordert",
-            MiWinMa.Core.Transactions.TransactionStatus.RolledBack => "Zurückgesetzt",
-            MiWinMa.Core.Transactions.TransactionStatus.Failed => "Fehlgeschlagen",
+            TransactionStatus.Prepared => "Vorbereitet",
+            TransactionStatus.Completed => "Abgeschlossen",
+            TransactionStatus.PendingReboot => "Neustart ausstehend",
+            TransactionStatus.BootObserved => "Start beobachtet – Prüfung offen",
+            TransactionStatus.AwaitingUserConfirmation => "Technisch geprüft – Bestätigung offen",
+            TransactionStatus.Confirmed => "Bestätigt",
+            TransactionStatus.RollbackRequested => "Rollback angefordert",
+            TransactionStatus.RolledBack => "Zurückgesetzt",
+            TransactionStatus.Failed => "Fehlgeschlagen",
             _ => status.ToString()
         };
     }
@@ -954,7 +954,7 @@ public sealed class RecoveryService : IRecoveryService
     /// The explicit note is preferred over the rollback hint; an explicit "false" rollback flag
     /// gives the generic manual recovery text.
     /// </summary>
-    private static string ReadRecoveryHint(MiWinMa.Core.Transactions.TransactionStep? step)
+    private static string ReadRecoveryHint(TransactionStep? step)
     {
         if (step is null)
             return "Keine Recovery-Metadaten vorhanden.";
