@@ -156,22 +156,22 @@ public sealed partial class WindowsRepairService
                               ?? "Unbekannte Version";
             // A release named in the file name or image text wins over the measured build for the
             // support lookup. For example, "24H2" gives 26100.
-            var release = CanonicalBuildForRelease(sourceReleaseHint) ?? sourceBuild;
+            var releaseBuild = CanonicalBuildForRelease(sourceReleaseHint) ?? sourceBuild;
             if (sourceReleaseHint is null && canContinue &&
                 mode == WindowsInPlaceMode.RepairSameVersion &&
                 !string.IsNullOrWhiteSpace(sourceBuild) &&
                 BuildsShareServicingFamily(current.Build, sourceBuild))
             {
                 releaseBasis = GetReleaseFromBuild(current.Build) ?? releaseBasis;
-                release = current.Build;
+                releaseBuild = current.Build;
             }
-            var support = GetWindowsSupportInfo(releaseBasis, current.EditionId, release);
+            var support = GetWindowsSupportInfo(releaseBasis, current.EditionId, releaseBuild);
             var sourceMatches = editionMatches && architectureMatches && languageMatches;
             var allowAutomatic = sourceMatches && canContinue &&
                                  mode != WindowsInPlaceMode.Downgrade && mode != WindowsInPlaceMode.Unknown;
             // Even when everything else passes, the automatic path is refused for a target build
             // of 28000 when the system is on any other build.
-            var canStartAutomaticRepair = allowAutomatic && !IsBlockedExistingDeviceUpgrade(current.Build, release);
+            var canStartAutomaticRepair = allowAutomatic && !IsBlockedExistingDeviceUpgrade(current.Build, releaseBuild);
             // An interactive downgrade needs matching media and must not be stopped by the
             // too-old, disk-space or no-image codes. Other setup codes do not block it.
             var canStartInteractiveDowngrade = sourceMatches && mode == WindowsInPlaceMode.Downgrade &&
@@ -188,11 +188,11 @@ public sealed partial class WindowsRepairService
             var summaryBuilder = new StringBuilder();
             summaryBuilder.Append($"{modeName}: Index {target.Index} – {target.Name}. ");
             summaryBuilder.Append($"Ziel: {releaseBasis}");
-            if (!string.IsNullOrWhiteSpace(release))
+            if (!string.IsNullOrWhiteSpace(releaseBuild))
             {
-                summaryBuilder.Append($" (Build {release})");
+                summaryBuilder.Append($" (Build {releaseBuild})");
             }
-            if (!string.IsNullOrWhiteSpace(sourceBuild) && !string.Equals(sourceBuild, release, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(sourceBuild) && !string.Equals(sourceBuild, releaseBuild, StringComparison.OrdinalIgnoreCase))
             {
                 summaryBuilder.Append($" [Medien-/Servicing-Basis {sourceBuild}]");
             }
@@ -220,7 +220,7 @@ public sealed partial class WindowsRepairService
                 target.Index,
                 target.Name,
                 target.Version,
-                release,
+                releaseBuild,
                 releaseBasis,
                 mode,
                 modeName,
