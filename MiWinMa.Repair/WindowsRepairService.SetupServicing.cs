@@ -656,7 +656,7 @@ public sealed partial class WindowsRepairService
     {
         try
         {
-            var version = System.Diagnostics.FileVersionInfo.GetVersionInfo(setupPath);
+            var version = FileVersionInfo.GetVersionInfo(setupPath);
 
             // The build part of the file version is preferred. The version strings are parsed only
             // when it is 0.
