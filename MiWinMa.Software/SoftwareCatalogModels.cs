@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace MiWinMa.Software;
 
 public sealed record SoftwareUpdateInfo(
