@@ -530,7 +530,7 @@ public sealed class InstalledAppsService : IInstalledAppsService
             return (RiskLevel.Red, "Kein Deinstallationsbefehl vorhanden.");
         }
 
-        // Protected tokens are checked before review tokens, so a name matching both is Blocked.
+        // Protected tokens are checked before review tokens, so a name matching both is Red.
         // The publisher is included, so a publisher match alone is enough.
         var haystack = $"{name} {publisher}".ToLowerInvariant();
         if (ProtectedDesktopTokens.Any(token => haystack.Contains(token, StringComparison.OrdinalIgnoreCase)))
@@ -646,8 +646,8 @@ public sealed class InstalledAppsService : IInstalledAppsService
                                technicalName.StartsWith("Microsoft.", StringComparison.OrdinalIgnoreCase) ||
                                technicalName.StartsWith("MicrosoftWindows.", StringComparison.OrdinalIgnoreCase);
 
-        // Known friendly names are checked before the Microsoft publisher test, so they get Normal
-        // instead of Review.
+        // Known friendly names are checked before the Microsoft publisher test, so they get Green
+        // instead of Orange.
         if (FriendlyWindowsAppNames.ContainsKey(technicalName))
         {
             return (RiskLevel.Green, "Optionale Windows-App/Tool. Bei Bedarf später über den Microsoft Store erneut installierbar.");
