@@ -1,12 +1,6 @@
-using MiWinMa.Core.Logging;
 using MiWinMa.Core.Modules;
 using MiWinMa.Core.Results;
 using MiWinMa.Core.Security;
-using Microsoft.Win32;
-using System.Buffers.Binary;
-using System.Collections.Concurrent;
-using System.Security.Cryptography;
-using System.Text.Json;
 
 namespace MiWinMa.Cleanup;
 
