@@ -647,7 +647,7 @@ public sealed class RegistryCleanupService : IRegistryCleanupService
                 if (RegistryKeyExistsAnyHiveView(target)) continue;
 
                 var item = CreateItem(valueName, "Verwaiste Standard-App-Registrierung",
-                    $"{hiveText} ({ViewText(view)}) · {@"SOFTWARE\RegisteredApplications"} · {valueName}",
+                    $"{hiveText} ({ViewText(view)}) · SOFTWARE\\RegisteredApplications · {valueName}",
                     "Die Registrierung verweist auf einen nicht mehr vorhandenen Capabilities-Schlüssel: " + target,
                     RiskLevel.Green, hive == RegistryHive.LocalMachine, true,
                     RegistryCleanupKind.RegisteredApplicationValue, hiveText, view, @"SOFTWARE\RegisteredApplications", valueName, target);
