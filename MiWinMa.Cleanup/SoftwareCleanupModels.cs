@@ -3,7 +3,7 @@ using MiWinMa.Core.Security;
 
 namespace MiWinMa.Cleanup;
 
-/// <summary>一种可清理对象，例如浏览器缓存或 VS Code 的 CachedData。</summary>
+/// <summary>One cleanable target, for example a browser cache or VS Code's CachedData.</summary>
 public sealed record SoftwareCleanupTarget(
     string Id,
     string Name,
@@ -15,7 +15,7 @@ public sealed record SoftwareCleanupTarget(
     long EstimatedBytes,
     int EntryCount);
 
-/// <summary>用户明确选择后执行的结果。</summary>
+/// <summary>Result of a run the user explicitly chose.</summary>
 public sealed record SoftwareCleanupExecutionResult(
     OperationResult Result,
     long FreedBytes,
@@ -23,7 +23,7 @@ public sealed record SoftwareCleanupExecutionResult(
     int SkippedEntries,
     string? ManifestPath = null);
 
-/// <summary>只读扫描结果，用于确认页展示。</summary>
+/// <summary>Read-only scan result, shown on the confirmation page.</summary>
 public sealed record SoftwareCleanupAnalysisResult(
     bool Success,
     IReadOnlyList<SoftwareCleanupTarget> Targets,
