@@ -1,15 +1,15 @@
 namespace MiWinMa.Repair;
 
 /// <summary>
-/// 表示 Windows 组件存储健康检查汇总结果。
+/// Summary result of the Windows component store health check.
 /// </summary>
-/// <param name="State">综合状态。</param>
-/// <param name="StateText">状态说明。</param>
-/// <param name="Summary">汇总说明。</param>
-/// <param name="CheckHealthOutput">CheckHealth 输出。</param>
-/// <param name="AnalyzeComponentStoreOutput">AnalyzeComponentStore 输出。</param>
-/// <param name="CheckHealthExitCode">CheckHealth 退出码。</param>
-/// <param name="AnalyzeExitCode">AnalyzeComponentStore 退出码。</param>
+/// <param name="State">Overall state.</param>
+/// <param name="StateText">Description of the state.</param>
+/// <param name="Summary">Summary text.</param>
+/// <param name="CheckHealthOutput">CheckHealth output.</param>
+/// <param name="AnalyzeComponentStoreOutput">AnalyzeComponentStore output.</param>
+/// <param name="CheckHealthExitCode">CheckHealth exit code.</param>
+/// <param name="AnalyzeExitCode">AnalyzeComponentStore exit code.</param>
 public sealed record WindowsHealthReport(
 	WindowsComponentHealthState State,
 	string StateText,
@@ -20,7 +20,7 @@ public sealed record WindowsHealthReport(
 	int AnalyzeExitCode)
 {
 	/// <summary>
-	/// 获取检查命令是否已正常完成。
+	/// Gets whether the check commands completed normally.
 	/// </summary>
 	public bool CommandsSucceeded
 	{

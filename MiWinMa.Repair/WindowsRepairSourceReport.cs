@@ -1,15 +1,15 @@
 namespace MiWinMa.Repair;
 
-/// <summary>表示 Windows 修复镜像中的一个映像条目。</summary>
-/// <param name="Index">映像索引。</param>
-/// <param name="Name">映像名称。</param>
-/// <param name="Description">映像说明。</param>
-/// <param name="Edition">映像版本。</param>
-/// <param name="Architecture">处理器架构，例如 x64 或 arm64。</param>
-/// <param name="Version">映像版本号。</param>
-/// <param name="Language">默认语言。</param>
-/// <param name="IsCompatible">是否可由当前系统修复。</param>
-/// <param name="CompatibilityText">兼容性说明。</param>
+/// <summary>One image entry in a Windows repair image.</summary>
+/// <param name="Index">Image index.</param>
+/// <param name="Name">Image name.</param>
+/// <param name="Description">Image description.</param>
+/// <param name="Edition">Image edition.</param>
+/// <param name="Architecture">Processor architecture, for example x64 or arm64.</param>
+/// <param name="Version">Image version number.</param>
+/// <param name="Language">Default language.</param>
+/// <param name="IsCompatible">Whether it can repair the current system.</param>
+/// <param name="CompatibilityText">Description of the compatibility.</param>
 public sealed record WindowsRepairSourceImageInfo(
 	int Index,
 	string Name,
@@ -21,13 +21,13 @@ public sealed record WindowsRepairSourceImageInfo(
 	bool IsCompatible,
 	string CompatibilityText);
 
-/// <summary>表示 Windows 修复镜像分析结果。</summary>
-/// <param name="SourcePath">原始修复源路径。</param>
-/// <param name="SourceType">修复源类型，例如 wim、esd 或 folder。</param>
-/// <param name="ImageFileName">实际被读取的镜像文件名；文件夹源可能为空。</param>
-/// <param name="Images">读取到的映像列表。</param>
-/// <param name="RecommendedIndex">修复应采用的映像索引；缺失时为 <see langword="null"/>。</param>
-/// <param name="Summary">修复源汇总说明。</param>
+/// <summary>Analysis result of a Windows repair image.</summary>
+/// <param name="SourcePath">Repair source path as given.</param>
+/// <param name="SourceType">Repair source type, for example wim, esd or folder.</param>
+/// <param name="ImageFileName">Image file name actually read; may be empty for a folder source.</param>
+/// <param name="Images">Images read.</param>
+/// <param name="RecommendedIndex">Image index the repair should use; <see langword="null"/> when missing.</param>
+/// <param name="Summary">Summary of the repair source.</param>
 public sealed record WindowsRepairSourceReport(
 	string SourcePath,
 	string SourceType,
@@ -37,7 +37,7 @@ public sealed record WindowsRepairSourceReport(
 	string Summary)
 {
 	/// <summary>
-	/// 获取修复采用的映像信息。
+	/// Gets the image the repair uses.
 	/// </summary>
 	public WindowsRepairSourceImageInfo? RecommendedImage
 	{

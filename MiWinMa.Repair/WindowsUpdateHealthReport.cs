@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace MiWinMa.Repair;
 
 /// <summary>
-/// Windows Update 服务信息。
+/// Information on one Windows Update service.
 /// </summary>
 public sealed record WindowsUpdateServiceInfo(
     string Name,
@@ -14,7 +14,7 @@ public sealed record WindowsUpdateServiceInfo(
     bool IsDisabled);
 
 /// <summary>
-/// Windows Update 健康检查结果。
+/// Result of the Windows Update health check.
 /// </summary>
 public sealed record WindowsUpdateHealthReport(
     WindowsUpdateHealthState State,
