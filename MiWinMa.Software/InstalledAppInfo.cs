@@ -1,23 +1,23 @@
 namespace MiWinMa.Software;
 
 /// <summary>
-/// 表示一个已安装程序或系统组件的只读信息。
+/// Read-only information on one installed program or system component.
 /// </summary>
-/// <param name="Id">稳定标识；卸载注册表项可使用注册表键名，Appx 使用包全名。</param>
-/// <param name="Name">展示名称。</param>
-/// <param name="Publisher">发布者；未知时为空。</param>
-/// <param name="Version">版本；未知时为空。</param>
-/// <param name="Kind">应用类型。</param>
-/// <param name="EstimatedBytes">本机卸载注册表或包清单提供的估算体积。</param>
-/// <param name="Risk">删除风险等级。</param>
-/// <param name="RiskReason">风险原因，供界面与确认弹窗复用。</param>
-/// <param name="CanRemove">是否存在受支持的卸载方式。</param>
-/// <param name="RequiresAdministrator">卸载是否要求管理员权限。</param>
-/// <param name="Source">数据来源说明，便于排障和 UI 展示。</param>
-/// <param name="UninstallCommand">原始卸载命令；UWP 为空。</param>
-/// <param name="QuietUninstallCommand">静默卸载命令；若注册表不提供则为空。</param>
-/// <param name="ProductCode">Windows Installer 产品码；仅 MSI 项使用。</param>
-/// <param name="PackageFullName">MSIX/Appx 包全名；仅封装应用使用。</param>
+/// <param name="Id">Stable identifier; an Uninstall registry entry may use its key name, Appx uses the package full name.</param>
+/// <param name="Name">Display name.</param>
+/// <param name="Publisher">Publisher; empty when unknown.</param>
+/// <param name="Version">Version; empty when unknown.</param>
+/// <param name="Kind">Kind of app.</param>
+/// <param name="EstimatedBytes">Estimated size from the local Uninstall registry or package manifest.</param>
+/// <param name="Risk">Risk level of removing it.</param>
+/// <param name="RiskReason">Reason for the risk, shared by the view and the confirmation dialog.</param>
+/// <param name="CanRemove">Whether a supported way to uninstall exists.</param>
+/// <param name="RequiresAdministrator">Whether uninstalling needs administrator rights.</param>
+/// <param name="Source">Where the data came from, for troubleshooting and display.</param>
+/// <param name="UninstallCommand">Uninstall command as registered; empty for UWP.</param>
+/// <param name="QuietUninstallCommand">Quiet uninstall command; empty if the registry provides none.</param>
+/// <param name="ProductCode">Windows Installer product code; used for MSI entries only.</param>
+/// <param name="PackageFullName">MSIX/Appx package full name; used for packaged apps only.</param>
 public sealed record InstalledAppInfo(
     string Id,
     string Name,
@@ -36,7 +36,7 @@ public sealed record InstalledAppInfo(
     string? PackageFullName = null)
 {
     /// <summary>
-    /// 拼合可搜索文本，避免 UI 层重复维护搜索字段。
+    /// Joins the searchable text, so the UI layer does not keep its own search fields.
     /// </summary>
     public string SearchText => string.Join(
         ' ',

@@ -1,7 +1,7 @@
 namespace MiWinMa.Software;
 
 /// <summary>
-/// 已安装程序枚举结果。
+/// Result of enumerating the installed programs.
 /// </summary>
 public sealed record InstalledAppsAnalysisResult(
     IReadOnlyList<InstalledAppInfo> Apps,
@@ -9,27 +9,27 @@ public sealed record InstalledAppsAnalysisResult(
     string? Error = null)
 {
     /// <summary>
-    /// 枚举阶段是否至少成功拿到数据。
+    /// Whether the enumeration got at least some data.
     /// </summary>
     public bool Success => string.IsNullOrWhiteSpace(Error) || Apps.Count > 0;
 
     /// <summary>
-    /// 传统桌面应用数量。
+    /// Number of classic desktop programs.
     /// </summary>
     public int DesktopCount => Apps.Count(x => x.Kind == InstalledAppKind.DesktopProgram);
 
     /// <summary>
-    /// 商店/封装应用数量。
+    /// Number of Store/packaged apps.
     /// </summary>
     public int WindowsAppCount => Apps.Count(x => x.Kind == InstalledAppKind.WindowsApp);
 
     /// <summary>
-    /// 可执行卸载的数量。
+    /// Number of entries that can be uninstalled.
     /// </summary>
     public int RemovableCount => Apps.Count(x => x.CanRemove && x.Risk != MiWinMa.Core.Security.RiskLevel.Protected && x.Risk != MiWinMa.Core.Security.RiskLevel.Red);
 
     /// <summary>
-    /// 受保护或高风险数量。
+    /// Number of protected or high-risk entries.
     /// </summary>
     public int ProtectedCount => Apps.Count(x => !x.CanRemove || x.Risk is MiWinMa.Core.Security.RiskLevel.Red or MiWinMa.Core.Security.RiskLevel.Protected);
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace MiWinMa.Software;
 
 /// <summary>
-/// 已保存的已安装应用程序快照
+/// Saved snapshot of the installed applications
 /// </summary>
 internal sealed record InstalledAppsSnapshot(
     DateTimeOffset CreatedAt,

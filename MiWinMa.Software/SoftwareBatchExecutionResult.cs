@@ -3,7 +3,7 @@ using MiWinMa.Core.Results;
 namespace MiWinMa.Software;
 
 /// <summary>
-/// 软件批量执行结果。
+/// Result of a software batch run.
 /// </summary>
 public sealed record SoftwareBatchExecutionResult(
     OperationResult Result,

@@ -3,7 +3,7 @@ using MiWinMa.Core.Results;
 namespace MiWinMa.Software;
 
 /// <summary>
-/// 软件离线下载批量执行结果。
+/// Result of a software offline download batch.
 /// </summary>
 public sealed record SoftwareOfflineDownloadResult(
     OperationResult Result,

@@ -3,7 +3,7 @@ using MiWinMa.Core.Results;
 namespace MiWinMa.Software;
 
 /// <summary>
-/// 软件单项执行结果。
+/// Result of a single software run.
 /// </summary>
 public sealed record SoftwareSingleExecutionResult(
     OperationResult Result,
